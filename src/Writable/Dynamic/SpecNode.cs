@@ -1,0 +1,97 @@
+using System.IO;
+
+using Codice.Client.BaseCommands;
+using Codice.CM.Common;
+
+using PlasticFs.Writable.Tree;
+using PlasticFs.Writable.SharedCache;
+
+using static PlasticFs.Writable.SharedCache.FileCache;
+
+namespace PlasticFs.Writable.Dynamic
+{
+    /// <summary>
+    /// Opens a file named as "path#revspec" by putting that revision into the shared cache.
+    /// </summary>
+    internal class SpecNode
+    {
+        /// <summary>
+        /// Returns -1 when the path has no '#' or the revision cannot be resolved, and 0 once the
+        /// file has been fetched into the cache.
+        /// </summary>
+        internal static int CreateFile(
+            string path,
+            FileShare share,
+            FileMode mode,
+            FileOptions options,
+            Tree.Node tree,
+            FileCache fileCache,
+            IFileDownloader fileDownloader,
+            PlasticAPI api,
+            FsRequestStats fsRequestStats,
+            RecordItemAccess recordItemAccess,
+            IShowNotification showNotification)
+        {
+            if (path.IndexOf('#') < 0)
+                return -1;
+
+            Tree.Node node = GetNode(path, tree);
+
+            if (node == null)
+                return -1;
+
+            Tree.Node.Controlled controlledNode = node.ControlledInfo;
+
+            if (controlledNode == null)
+                return -1;
+
+            RevisionInfo revInfo = GetRevisionInfo(path, controlledNode, api);
+
+            if (revInfo == null)
+                return -1;
+
+            fileCache.GetFile(
+                controlledNode.RepSpec, revInfo, path, fileDownloader,
+                fsRequestStats, recordItemAccess, showNotification);
+
+            return 0;
+        }
+
+        static Tree.Node GetNode(string fileName, Tree.Node tree)
+        {
+            // Everything before the first '#' is the workspace path that is looked up in the tree.
+            string[] pathAndRevSpec = fileName.Split(new char[] { '#' });
+
+            string path = pathAndRevSpec[0];
+            return WalkTree.Find(tree, path);
+        }
+
+        static RevisionInfo GetRevisionInfo(
+            string fileName, Tree.Node.Controlled controlled, PlasticAPI api)
+        {
+            // The spec is taken from the last path segment, with '_' turned into ':'. A file name
+            // cannot contain ':', so for example "a.txt#cs_5" becomes "a.txt#cs:5".
+            string revSpec = fileName.Substring(
+                fileName.LastIndexOf(Path.DirectorySeparatorChar) + 1).Replace('_', ':');
+
+            Codice.Client.Common.PathUserRevSpec pathUserRevSpec =
+                api.GetPathRevSpec(revSpec);
+
+            if (pathUserRevSpec == null)
+                return null;
+
+            RevSpec newRevSpec = new RevSpec();
+            newRevSpec.itemId = controlled.RevInfo.ItemId;
+            // long.Parse throws when the resolved spec has no number that can be parsed.
+            newRevSpec.changesetNumber = long.Parse(pathUserRevSpec.csNumber);
+            newRevSpec.brName = pathUserRevSpec.brName;
+            newRevSpec.lbName = pathUserRevSpec.lbName;
+            newRevSpec.repSpec = controlled.RepSpec;
+
+            RevisionInfo newRevInfo = api.GetRevInfoFromRevSpec(
+                controlled.RepSpec, newRevSpec);
+
+            return newRevInfo;
+        }
+    }
+}
