@@ -230,7 +230,7 @@ namespace PlasticFs.Writable.Tree
             FileTypeChecker fileTypeChecker)
         {
             if (node.IsDirectory())
-                return CM.EnumRevisionType.enDir;
+                return CM.EnumRevisionType.enDirectory;
 
             if (node.IsReparsePoint())
                 return CM.EnumRevisionType.enSymLink;

@@ -9,6 +9,8 @@ namespace Codice.CM.Common
         enBinary,
         enDirectory,
         enSymLink,
+        // An added item whose type is taken from what is on disk.
+        FromWorkspace,
     }
 
     public sealed class SEID
