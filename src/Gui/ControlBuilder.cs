@@ -88,8 +88,20 @@ namespace PlasticFs.Gui
         }
 
 
-        [DllImport("user32.dll")]
-        static extern bool HideCaret(IntPtr hWnd);
+        [DllImport("user32.dll", EntryPoint = "HideCaret")]
+        static extern bool User32HideCaret(IntPtr hWnd);
+
+        static void HideCaret(IntPtr hWnd)
+        {
+            try
+            {
+                User32HideCaret(hWnd);
+            }
+            catch (EntryPointNotFoundException)
+            {
+                // No HideCaret off Windows (Mono): the caret stays.
+            }
+        }
 
         internal static Panel BuildPanelWithHeight(int height, DockStyle dock)
         {

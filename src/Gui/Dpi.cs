@@ -9,6 +9,10 @@ namespace PlasticFs.Gui
     {
         static Dpi()
         {
+            // No gdi32 off Windows (Mono): the 96 DPI defaults stay.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return;
+
             using (Graphics g = Graphics.FromHwnd(IntPtr.Zero))
             {
                 IntPtr desktop = g.GetHdc();

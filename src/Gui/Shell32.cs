@@ -294,8 +294,18 @@ namespace PlasticFs.Gui
             iconInfo.cbSize = (uint)Marshal.SizeOf(typeof(SHSTOCKICONINFO));
             // Retrieve the icon. Specify large or small icon with the
             // SHGSI_LARGEICON or SHGSI_SMALLICON flags.           
-            Marshal.ThrowExceptionForHR(
-                SHGetStockIconInfo(iconId, SHGSI.SHGSI_ICON, ref iconInfo));
+            try
+            {
+                Marshal.ThrowExceptionForHR(
+                    SHGetStockIconInfo(iconId, SHGSI.SHGSI_ICON, ref iconInfo));
+            }
+            catch (DllNotFoundException)
+            {
+                // No shell32 off Windows (Mono): the nearest system icon.
+                return iconId == SHSTOCKICONID.SIID_ERROR ? SystemIcons.Error :
+                    iconId == SHSTOCKICONID.SIID_WARNING ? SystemIcons.Warning :
+                    SystemIcons.Information;
+            }
             // Icon.FromHandle does not take ownership of the handle, so disposing the Icon does
             // not free it. Requesting only SHGSI_ICON gives the large icon, because the large-icon
             // flag is zero.
