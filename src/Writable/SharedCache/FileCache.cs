@@ -282,7 +282,7 @@ namespace PlasticFs.Writable.SharedCache
             return CacheRevisionPath.GetFullPathToRead(
                 CacheRepositoryPath.Get(server, revInfo.RepId, mBasePath),
                 changesetId,
-                rowNumInBlock: 0);
+                segment: 0);
         }
 
         internal string GetRepositoryPath(string server, RepId repId)
