@@ -352,8 +352,8 @@ namespace PlasticFs.Ml
         }
 
         /// <summary>
-        /// Each binding becomes one row holding a pair of indices. Label is left at 0, the same
-        /// value for every row.
+        /// Each binding becomes one row holding a pair of indices, labelled 1 as an observed pair
+        /// of the one-class factorization.
         /// </summary>
         private static void ConvertToTrainingRows(
             BindedItemsCollection bindingsCollection,
@@ -384,6 +384,7 @@ namespace PlasticFs.Ml
                 TrainTransformer.TrainingRow row = new TrainTransformer.TrainingRow();
                 row.FirstKey = itemIndex;
                 row.SecondKey = linkedItemIndex;
+                row.Label = 1;
                 trainingRows.Add(row);
             }
         }
