@@ -8,7 +8,7 @@ using Codice.Client.Commands.Xlinks;
 using Codice.LogWrapper;
 
 using PlasticFs.Writable.Tree;
-using PlasticFs.Writable.Tree.WalkTree;
+using static PlasticFs.Writable.Tree.WalkTree;
 using PlasticFs.Writable.WkTree;
 
 namespace PlasticFs.Writable

@@ -1,6 +1,7 @@
 using Codice.CM.Common;
 using Codice.Client.Common;
 using Codice.CM.Common.Lock;
+using Codice.CM.Common.Mount;
 using Codice.CM.Interfaces;
 using Codice.CM.WorkspaceServer.Lock;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-using MarkFilesAsDirty;
+using static PlasticFs.Writable.MarkFilesAsDirty;
 
 using PlasticFs.Writable.Tree;
 
