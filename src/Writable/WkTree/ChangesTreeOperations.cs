@@ -146,8 +146,17 @@ namespace PlasticFs.Writable.WkTree
             }
         }
 
+        /// <summary>
+        /// A revision whose type is to be taken from the workspace gets the added item's kind.
+        /// </summary>
         void AddChain(TreeChangedNode parent, AddInfo addInfo)
         {
+            if (addInfo.RevInfo.Type == EnumRevisionType.FromWorkspace)
+            {
+                addInfo.RevInfo.Type = addInfo.ItemType == EnumItemType.Directory ?
+                    EnumRevisionType.enDirectory : EnumRevisionType.enBinary;
+            }
+
             TreeChangedNode node = new TreeChangedNode(
                 addInfo.Name, addInfo.RevInfo, TreeNodeStatus.Added);
             node.ItemFSProtection = addInfo.FsProtection;
