@@ -23,6 +23,17 @@ namespace Codice.CM.Common
             Data = data;
             IsGroup = isGroup;
         }
+
+        public override bool Equals(object obj)
+        {
+            SEID other = obj as SEID;
+            return other != null && other.Data == Data && other.IsGroup == IsGroup;
+        }
+
+        public override int GetHashCode()
+        {
+            return (Data ?? string.Empty).GetHashCode();
+        }
     }
 
     public class RevisionInfo
