@@ -233,7 +233,7 @@ namespace PlasticFs.Writable.Tree
                 return new Controlled(repSpec, revInfo, xlink, fsProtection, localInfo);
             }
 
-            static RevisionInfo DeserializeRevInfo(PlasticBinaryReader reader, List<SEID> seids)
+            internal static RevisionInfo DeserializeRevInfo(PlasticBinaryReader reader, List<SEID> seids)
             {
                 RevisionInfo result = new RevisionInfo();
 
