@@ -1,10 +1,10 @@
 // Stand-in for the client library's reading of what a workspace is loaded from, taken from its
-// selector file (.plastic/plastic.selector): the repository named by `repository "..."` and the
-// first `br "..."`, `changeset "..."` or `label "..."` rule. Working modes: BR, CS, LB.
+// selector file (.plastic/plastic.selector, read by SelectorManager): the repository and the
+// branch, changeset or label of its first rule. Working modes: BR, CS, LB.
 using System.IO;
-using System.Text.RegularExpressions;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Selectors;
 using Codice.Client.Common;
 
 namespace Codice.Client.BaseCommands
@@ -19,22 +19,24 @@ namespace Codice.Client.BaseCommands
             if (!File.Exists(selectorPath))
                 return;
 
-            string selector = File.ReadAllText(selectorPath);
+            RepositorySelector rule = SelectorManager.ParseSelector(File.ReadAllText(selectorPath)).Selectors[0];
+            ItemSelector item = rule.items[0];
+            mRepository = rule.name;
 
-            Match repository = Regex.Match(selector, "rep(?:ository)?\\s+\"([^\"]*)\"");
-            if (repository.Success)
-                mRepository = repository.Groups[1].Value;
-
-            Match rule = Regex.Match(selector, "\\b(br|branch|smartbranch|changeset|label)\\s+\"([^\"]*)\"");
-            if (!rule.Success)
-                return;
-
-            mWorkingObject = rule.Groups[2].Value;
-            switch (rule.Groups[1].Value)
+            if (item.changeset >= 0)
             {
-                case "changeset": mWorkingModeCode = WorkingModeCode.CHANGESET; break;
-                case "label": mWorkingModeCode = WorkingModeCode.LABEL; break;
-                default: mWorkingModeCode = WorkingModeCode.BRANCH; break;
+                mWorkingModeCode = WorkingModeCode.CHANGESET;
+                mWorkingObject = item.changeset.ToString();
+            }
+            else if (item.label != null)
+            {
+                mWorkingModeCode = WorkingModeCode.LABEL;
+                mWorkingObject = item.label;
+            }
+            else
+            {
+                mWorkingModeCode = WorkingModeCode.BRANCH;
+                mWorkingObject = item.branch;
             }
         }
 
