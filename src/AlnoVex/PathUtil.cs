@@ -9,9 +9,9 @@ namespace PlasticFs.AlnoVex
         // Virtualization protocol currently always uses '/' as path-sep char
         public static string NormalizePath(string path)
         {
-            // Only swaps separators. There is no case folding and no collapsing of repeated
-            // separators.
-            return path.Replace('/', '\\');
+            // Only swaps separators, to this platform's ('\' on Windows). There is no case folding
+            // and no collapsing of repeated separators.
+            return path.Replace('/', Path.DirectorySeparatorChar);
         }
 
         // If inPath is already rooted, return it, else combine it with pathRoot
@@ -48,7 +48,7 @@ namespace PlasticFs.AlnoVex
 
             if (absPath.Length == pathRoot.Length)
             {
-                winFspPath = @"\";
+                winFspPath = Path.DirectorySeparatorChar.ToString();
                 return true;
             }
 
