@@ -1,58 +1,79 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
-using Microsoft.ML;
+using System.Threading;
+
+using Codice.Client.Common;
+using Codice.CM.Common;
 using PlasticFs.Ml;
 using Xunit;
 
 namespace PlasticFs.Tests
 {
+    [Collection("client.conf")]
     public class PredictionModelTests
     {
         [Fact]
-        public void FileUsedWithTheReadOneRanksFirstAlsoAfterSaveAndLoad()
+        public void ModelTrainedFromServerBindingsRanksTheFileUsedWithTheReadOneFirstAlsoLoadedBack()
         {
-            // File 3 is always used with file 0; files 1 and 2 go together, never with 0.
-            var rows = new List<TrainTransformer.TrainingRow>();
-            for (int i = 0; i < 5; i++)
+            using (ServerFolder server = new ServerFolder("alice"))
             {
-                rows.Add(Row(0, 3));
-                rows.Add(Row(3, 0));
-                rows.Add(Row(1, 2));
-                rows.Add(Row(2, 1));
-            }
+                server.Write("game/1/readme.txt", "hello");
+                server.Write("game/branches", "/main 1\n");
+                RepositorySpec repSpec = RepositorySpec.BuildFromNameAndResolvedServer("game", "local");
+                RepId repId = RepositorySpecResolverProvider.Get().GetRepInfo(repSpec).Id;
 
-            MLContext mlContext = new MLContext();
-            IDataView trainingView = mlContext.Data.LoadFromEnumerable(rows);
-            ITransformer trained = TrainTransformer.Train(mlContext, trainingView);
-
-            string modelPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
-            try
-            {
-                mlContext.Model.Save(trained, trainingView.Schema, modelPath);
-                DataViewSchema schema;
-                ITransformer loaded = mlContext.Model.Load(modelPath, out schema);
-
-                foreach (ITransformer transformer in new[] { trained, loaded })
+                // Item 14 is always read with item 11; items 12 and 13 go together, never with 11.
+                BindedItemsCollection bindings = BindedItemsCollection.BuildEmpty();
+                foreach (uint[] pair in new[] { new uint[] { 11, 14 }, new uint[] { 14, 11 }, new uint[] { 12, 13 }, new uint[] { 13, 12 } })
+                    bindings.Add(repId, "local", pair[0], repId, "local", pair[1]);
+                string bindingsFile = Path.Combine(server.Root, "access.bindings");
+                using (FileStream stream = File.Create(bindingsFile))
                 {
-                    using (FilePredictionEngine engine = new FilePredictionEngine(mlContext, transformer))
-                    {
-                        // File 4 was never seen in training: it scores NaN and is left out.
-                        List<uint> best = QueryFiles.GetBest(engine, 5, 0, 10);
-                        Assert.Equal(3, best.Count);
-                        Assert.Equal(3u, best[0]);
-                    }
+                    int written;
+                    BindedItemsSerialization.SerializeToStream(stream, bindings, 4194304, 0, out written);
                 }
-            }
-            finally
-            {
-                File.Delete(modelPath);
+                UploadBindings.FromFiles("local", repId, new List<string> { bindingsFile });
+
+                string modelsDir = Path.Combine(server.Root, "models");
+                AssertRanksCompanionFirst(modelsDir, repSpec, repId);
+
+                // With the bindings gone, a new instance has only the saved model to load.
+                Directory.Delete(Path.Combine(server.Root, "server", "game", "bindings"), true);
+                AssertRanksCompanionFirst(modelsDir, repSpec, repId);
             }
         }
 
-        static TrainTransformer.TrainingRow Row(uint first, uint second)
+        static void AssertRanksCompanionFirst(string modelsDir, RepositorySpec repSpec, RepId repId)
         {
-            return new TrainTransformer.TrainingRow { FirstKey = first, SecondKey = second, Label = 1 };
+            using (TrainPredictionEngines engines = new TrainPredictionEngines(
+                modelsDir, TimeSpan.FromMilliseconds(100), TimeSpan.FromMilliseconds(200), TimeSpan.FromDays(1)))
+            {
+                engines.AddRepository(repSpec, repId);
+
+                FileIndex fileIndex = null;
+                FilePredictionEngine engine = null;
+                Stopwatch watch = Stopwatch.StartNew();
+                while (!engines.TryGetPredictionEngine(repSpec, repId, out fileIndex, out engine)
+                    && watch.Elapsed < TimeSpan.FromSeconds(60))
+                {
+                    Thread.Sleep(50);
+                }
+                Assert.NotNull(engine);
+
+                byte location;
+                Assert.True(fileIndex.TryGetItemLocationIndex(new ItemLocation(repId, "local"), out location));
+                uint read, companion, other;
+                fileIndex.TryGetItemIndex(new Item(location, 11), out read);
+                fileIndex.TryGetItemIndex(new Item(location, 14), out companion);
+                fileIndex.TryGetItemIndex(new Item(location, 12), out other);
+
+                Assert.Equal(companion, QueryFiles.GetBest(engine, fileIndex.Count(), read, 1)[0]);
+                Assert.True(
+                    engine.Predict(new FilePredictionEngine.Features { FirstKey = read, SecondKey = companion }) >
+                    engine.Predict(new FilePredictionEngine.Features { FirstKey = read, SecondKey = other }));
+            }
         }
     }
 }
