@@ -145,6 +145,36 @@ namespace PlasticFs.Tests
             }
         }
 
+        [Fact]
+        public void InitialPrefetchDownloadsTheSmallFilesIntoTheCache()
+        {
+            using (ServerFolder server = new ServerFolder("alice"))
+            {
+                server.Write("game/1/a.txt", "hello");
+                server.Write("game/1/docs/b.txt", "world!");
+                server.Write("game/1/big.bin", new string('x', 5000));
+                server.Write("game/branches", "/main 1\n");
+
+                TreeContent tree = server.Api.GetSelectorContent("br:/main@game");
+                PlasticFs.Writable.Tree.Node root =
+                    PlasticFs.Writable.Tree.CreateWorkspaceContentFromTreeContent.Create(DateTime.Now, tree, null);
+                PlasticFs.Writable.SharedCache.FileCache cache =
+                    PlasticFs.Writable.SharedCache.FileCache.BuildEmptyWithoutAutomatizationsForTesting(
+                        Path.Combine(server.Root, "cache"));
+
+                InitialUpdateStrategy.Run(new InitialUpdateStrategy.Info(root, 1000, ulong.MaxValue,
+                    new UpdateFileCache(cache), new UpdateFileDownloader(cache, 2, System.Threading.CancellationToken.None)));
+
+                RevisionInfo a = tree.Tree.Children.Single(c => c.Name == "a.txt").RevInfo;
+                RevisionInfo b = tree.Tree.Children.Single(c => c.Name == "docs").Children.Single().RevInfo;
+                RevisionInfo big = tree.Tree.Children.Single(c => c.Name == "big.bin").RevInfo;
+                Assert.Equal("hello", File.ReadAllText(cache.GetFilePath("local", a)));
+                Assert.Equal("world!", File.ReadAllText(cache.GetFilePath("local", b)));
+                Assert.True(cache.Contains("local", b.RepId, b.Id));
+                Assert.False(File.Exists(cache.GetFilePath("local", big)));
+            }
+        }
+
         class Notifications : IShowNotification
         {
             internal string LockHolder;
