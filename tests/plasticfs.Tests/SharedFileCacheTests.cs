@@ -35,6 +35,8 @@ namespace PlasticFs.Tests
             RevisionInfo[] revs = { Revision(1, MB300), Revision(2, MB300), Revision(3, MB300), Revision(4, MB300) };
             string[] paths = Array.ConvertAll(revs, rev => GetFile(cache, rev));
             GetFile(cache, revs[0]);
+            // Once the start's disk walk is done, the reopened cache loads its saved order alone.
+            WaitUntil(() => File.Exists(Path.Combine(mPath, "proxy-last-cache-walk.dat")));
             cache.Dispose();
 
             cache = Open(rebuild: TimeSpan.FromHours(1), sizeLimitClean: TimeSpan.FromMilliseconds(50));
