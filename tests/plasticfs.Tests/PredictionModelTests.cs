@@ -48,7 +48,7 @@ namespace PlasticFs.Tests
         static void AssertRanksCompanionFirst(string modelsDir, RepositorySpec repSpec, RepId repId)
         {
             using (TrainPredictionEngines engines = new TrainPredictionEngines(
-                modelsDir, TimeSpan.FromMilliseconds(100), TimeSpan.FromMilliseconds(200), TimeSpan.FromDays(1)))
+                modelsDir, TimeSpan.FromMilliseconds(100), TimeSpan.FromHours(1), TimeSpan.FromDays(1)))
             {
                 engines.AddRepository(repSpec, repId);
 
