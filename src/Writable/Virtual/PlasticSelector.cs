@@ -5,7 +5,6 @@ using System.Threading;
 
 using Codice.LogWrapper;
 using PlasticFs.Writable.Tree;
-using PlasticFs.Writable.Utils;
 
 namespace PlasticFs.Writable.Virtual
 {

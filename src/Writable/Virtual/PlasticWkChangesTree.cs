@@ -95,7 +95,7 @@ namespace PlasticFs.Writable.Virtual
                     // The item was just deleted from the cache, but we still have
                     // the metadata registered in PlasticFs to say that it presists.
                     // Just create the file with length 0 and say it's how it is now.
-                    if (mChangedTreeState.CurrentState != TreeState.State.DoesNotExist)
+                    if (mChangedTreeState.CurrentState != TreeState.State.FileNotCreated)
                         return true;
 
                     // The empty file is stamped one second in the past so that a later real write

@@ -106,7 +106,7 @@ namespace PlasticFs.Writable.Virtual
                     // The item was just deleted from the cache, but we still have
                     // the metadata registered in PlasticFs to say that it presists.
                     // Just create the file with length 0 and say it's how it is now.
-                    if (mWkTreeState.CurrentState != TreeState.State.DoesNotExist)
+                    if (mWkTreeState.CurrentState != TreeState.State.FileNotCreated)
                         return true;
 
                     System.IO.File.Create(path).Close();

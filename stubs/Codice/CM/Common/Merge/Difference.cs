@@ -16,7 +16,7 @@ namespace Codice.CM.Common.Merge
 
         public DiffNodeStatus Status { get; set; }
         public string Path { get; set; }
-        public long ItemId { get; set; }
+        public object ItemId { get; set; }
         public bool IsDirectory { get; set; }
     }
 
