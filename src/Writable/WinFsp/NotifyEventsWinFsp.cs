@@ -71,12 +71,12 @@ namespace PlasticFs.Writable.WinFsp
         }
 
         /// <summary>
-        /// Prefixes a backslash so the path is rooted at the drive; for example "a\b.txt" becomes
+        /// Prefixes a separator so the path is rooted at the drive; for example "a\b.txt" becomes
         /// "\a\b.txt".
         /// </summary>
         static NotifyInfo TransformNotifyData(NotifyData data)
         {
-            string path = "\\" + data.RelativePath;
+            string path = System.IO.Path.DirectorySeparatorChar + data.RelativePath;
 
             switch (data.Type)
             {

@@ -1,0 +1,160 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+using Fsp;
+using Fsp.Interop;
+using PlasticFs.Writable.WinFsp;
+using Xunit;
+
+namespace PlasticFs.Tests
+{
+    /// <summary>
+    /// Edits made through the mounted volume as the OS makes them, and what the workspace keeps.
+    /// </summary>
+    [Collection("client.conf")]
+    public class PlasticFileSystemWriteTests
+    {
+        [Fact]
+        public void CreateWriteRenameAndDeleteShowAsChangesAndSurviveANewMount()
+        {
+            using (MountedWorkspace wk = new MountedWorkspace())
+            {
+                wk.WriteOnServer("game/1/a.txt", "first");
+                wk.WriteOnServer("game/1/b.txt", "bee");
+                wk.WriteOnServer("game/1/c.txt", "sea");
+                wk.WriteOnServer("game/branches", "/main 1\n");
+                wk.Mount("br:/main@game@local");
+
+                FileContext created = wk.Create("/new.txt");
+                Assert.Equal(0, wk.Write(created, "fresh"));
+                wk.Close(created);
+                wk.WriteAll("/a.txt", "edited");
+                Rename(wk, "/b.txt", "/b2.txt");
+                wk.Delete("/c.txt");
+
+                AssertChanges(wk);
+
+                wk.Unmount();
+                wk.Mount("br:/main@game@local");
+
+                AssertChanges(wk);
+                Assert.Equal("fresh", wk.ReadAll("/new.txt"));
+                Assert.Equal("edited", wk.ReadAll("/a.txt"));
+                Assert.Equal("bee", wk.ReadAll("/b2.txt"));
+                FileContext context;
+                Assert.Equal(NtStatus.STATUS_OBJECT_NAME_NOT_FOUND, wk.TryOpen("/c.txt", MountedWorkspace.READ, out context));
+            }
+        }
+
+        static void AssertChanges(MountedWorkspace wk)
+        {
+            string changes = wk.ReadAll("/.plastic/plastic.changes");
+            Assert.Contains("a.txt", changes);
+            Assert.Contains("b2.txt", changes);
+            Assert.Contains("c.txt", changes);
+
+            string status = wk.ReadAll("/.status");
+            Assert.Contains("new.txt", status);
+        }
+
+        [Fact]
+        public void ANewSelectorSwitchesTheTreeAndKeepsALocalChange()
+        {
+            using (MountedWorkspace wk = new MountedWorkspace())
+            {
+                wk.WriteOnServer("game/1/a.txt", "one");
+                wk.WriteOnServer("game/2/a.txt", "two");
+                wk.WriteOnServer("game/2/b.txt", "bee");
+                wk.WriteOnServer("game/branches", "/main 1\n/main/task 1 2\n");
+                wk.Mount("br:/main@game@local");
+
+                FileContext created = wk.Create("/local.txt");
+                wk.Write(created, "mine");
+                wk.Close(created);
+
+                string selector = wk.ReadAll("/.plastic/plastic.selector");
+                wk.WriteAll("/.plastic/plastic.selector", selector.Replace("/main", "/main/task"));
+
+                Stopwatch watch = Stopwatch.StartNew();
+                while (wk.ReadAll("/.plastic/plastic.setselectorprogress") != "\u0001")
+                {
+                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), wk.Notifications.All());
+                    Thread.Sleep(50);
+                }
+
+                Assert.Equal("two", wk.ReadAll("/a.txt"));
+                Assert.Equal("bee", wk.ReadAll("/b.txt"));
+                Assert.Equal("mine", wk.ReadAll("/local.txt"));
+            }
+        }
+
+        [Fact]
+        public void ALockableFileIsLockedOnWriteAndOneLockedByAnotherUserIsRefused()
+        {
+            using (MountedWorkspace wk = new MountedWorkspace())
+            {
+                wk.WriteOnServer("game/1/art/hero.psd", "hero");
+                wk.WriteOnServer("game/1/art/map.psd", "map");
+                wk.WriteOnServer("game/branches", "/main 1\n");
+                wk.WriteOnServer("game/lockrules", "*.psd\n");
+                wk.WriteOnServer("game/locks", "/art/map.psd /main bob bobwk:42\n");
+                wk.Mount("br:/main@game@local");
+
+                wk.WriteAll("/art/hero.psd", "new hero");
+                Assert.Contains("/art/hero.psd", File.ReadAllText(wk.ServerPath("game/locks")));
+
+                FileContext context;
+                Assert.Equal(NtStatus.STATUS_ACCESS_DENIED,
+                    wk.TryOpen("/art/map.psd", MountedWorkspace.READ_WRITE, out context));
+                Assert.Contains("locked: /art/map.psd | bob", wk.Notifications.All());
+                Assert.Equal("map", wk.ReadAll("/art/map.psd"));
+            }
+        }
+
+        [Fact]
+        public void AnOperationLockRefusesAnEdit()
+        {
+            using (MountedWorkspace wk = new MountedWorkspace())
+            {
+                wk.WriteOnServer("game/1/a.txt", "first");
+                wk.WriteOnServer("game/branches", "/main 1\n");
+                wk.Mount("br:/main@game@local");
+
+                FileContext operation = wk.Create("/.plastic/plastic.lck.operation");
+                wk.Write(operation, "Update");
+                wk.Close(operation);
+                FileContext lockFile = wk.Create("/.plastic/plastic.lck");
+                wk.Write(lockFile, Process.GetCurrentProcess().Id.ToString());
+                wk.Close(lockFile);
+
+                FileSystemHost.SetOperationProcessId(1);
+                try
+                {
+                    FileContext context;
+                    Assert.Equal(NtStatus.STATUS_ACCESS_DENIED,
+                        wk.TryOpen("/a.txt", MountedWorkspace.READ_WRITE, out context));
+                    Assert.Contains("wklocked", wk.Notifications.All());
+                    Assert.Contains("Update", wk.Notifications.All());
+                }
+                finally
+                {
+                    FileSystemHost.SetOperationProcessId(0);
+                }
+
+                // The process that holds the lock may still edit.
+                wk.WriteAll("/a.txt", "by the operation");
+                Assert.Equal("by the operation", wk.ReadAll("/a.txt"));
+            }
+        }
+
+        static void Rename(MountedWorkspace wk, string path, string newPath)
+        {
+            FileContext context = wk.Open(path, MountedWorkspace.DELETE);
+            Assert.Equal(0, wk.Fs.Rename(context, context,
+                MountedWorkspace.P(path), MountedWorkspace.P(newPath), false));
+            wk.Close(context);
+        }
+    }
+}
