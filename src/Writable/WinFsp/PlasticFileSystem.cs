@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 using Codice.Client.Common;
 using Codice.CM.Common;
@@ -877,6 +878,107 @@ namespace PlasticFs.Writable.WinFsp
                     mSolveWorkingBranch,
                     mDownloadThreadsCount,
                     mShowNotification));
+        }
+
+        internal class FileStatusEntry
+        {
+            internal string Filename { get; set; }
+            internal Virtualization.Diagnostics.FileState Status { get; set; }
+        }
+
+        /// <summary>
+        /// The files at a path (a file, or the files of a folder and, when recursive, below it)
+        /// with how their content is held: private and checked-out content is local, a controlled
+        /// file is a placeholder until its revision is in the shared cache.
+        /// </summary>
+        internal IEnumerable<FileStatusEntry> GetFileStatus(string path, bool recursive)
+        {
+            List<FileStatusEntry> result = new List<FileStatusEntry>();
+            Node node = FindNode(string.IsNullOrEmpty(path) ? ROOT_PATH : path);
+
+            if (node == null)
+                return result;
+
+            if (!node.IsDirectory())
+            {
+                result.Add(BuildFileStatusEntry(node, path));
+                return result;
+            }
+
+            if (recursive)
+            {
+                foreach (WalkTree.FileStatus status in WalkTree.GetFileStatuses(node, mVirtualFiles, mFileCache))
+                {
+                    result.Add(new FileStatusEntry()
+                    {
+                        Filename = CombineWinFspPath.Combine(path, status.Path.TrimStart(SEPARATOR[0])),
+                        Status = GetFileState(status.IsControlled, status.ContentKind),
+                    });
+                }
+                return result;
+            }
+
+            foreach (Node child in node.GetChildrenCopy())
+            {
+                if (!child.IsDirectory() && !mVirtualFiles.Contains(child.GetNodeId()))
+                    result.Add(BuildFileStatusEntry(child, CombineWinFspPath.Combine(path, child.Name)));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The content id (revision hash) of each path, in order; empty for a path that has no
+        /// revision.
+        /// </summary>
+        internal List<string> GetContentIDs(string[] paths)
+        {
+            List<string> result = new List<string>(paths.Length);
+
+            foreach (string path in paths)
+            {
+                Node node = string.IsNullOrEmpty(path) ? null : FindNode(path);
+                result.Add(node == null || node.ControlledInfo == null ?
+                    string.Empty : node.ControlledInfo.RevInfo.Hash ?? string.Empty);
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Downloads into the shared cache the controlled files under basePath that match the
+        /// requested patterns.
+        /// </summary>
+        internal Task PrefetchPathsAsync(string basePath, string[] paths)
+        {
+            return Task.Run(() => PrefetchUpdateStrategy.Run(
+                mWkContent.GetTree(),
+                string.IsNullOrEmpty(basePath) ? ROOT_PATH : basePath,
+                paths,
+                new UpdateFileCache(mFileCache),
+                new UpdateFileDownloader(mFileCache, mDownloadThreadsCount, mUpdateTasksToken.Token)));
+        }
+
+        FileStatusEntry BuildFileStatusEntry(Node node, string path)
+        {
+            WalkTree.FileStatus status = WalkTree.FileStatus.BuildFileStatus(node, path, mFileCache);
+            return new FileStatusEntry()
+            {
+                Filename = path,
+                Status = GetFileState(status.IsControlled, status.ContentKind),
+            };
+        }
+
+        static Virtualization.Diagnostics.FileState GetFileState(
+            bool bIsControlled, WalkTree.FileStatus.ContentKinds contentKind)
+        {
+            if (contentKind == WalkTree.FileStatus.ContentKinds.Local)
+                return bIsControlled ?
+                    Virtualization.Diagnostics.FileState.DirtyHydratedPlaceholder :
+                    Virtualization.Diagnostics.FileState.FullFile;
+
+            return contentKind == WalkTree.FileStatus.ContentKinds.Shared ?
+                Virtualization.Diagnostics.FileState.HydratedPlaceholder :
+                Virtualization.Diagnostics.FileState.Placeholder;
         }
 
         int TryOpenContext(string fileName, FileSystemRights rights, out FileContext context)
