@@ -54,9 +54,7 @@ namespace PlasticFs.Tests
             Assert.Contains("a.txt", changes);
             Assert.Contains("b2.txt", changes);
             Assert.Contains("c.txt", changes);
-
-            string status = wk.ReadAll("/.status");
-            Assert.Contains("new.txt", status);
+            Assert.Contains("new.txt", wk.List("/").Keys);
         }
 
         [Fact]
