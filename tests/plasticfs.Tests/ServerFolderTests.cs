@@ -156,10 +156,10 @@ namespace PlasticFs.Tests
                 server.Write("game/branches", "/main 1\n");
 
                 TreeContent tree = server.Api.GetSelectorContent("br:/main@game");
-                PlasticFs.Writable.Tree.Node root =
-                    PlasticFs.Writable.Tree.CreateWorkspaceContentFromTreeContent.Create(DateTime.Now, tree, null);
-                PlasticFs.Writable.SharedCache.FileCache cache =
-                    PlasticFs.Writable.SharedCache.FileCache.BuildEmptyWithoutAutomatizationsForTesting(
+                global::PlasticFs.Writable.Tree.Node root =
+                    global::PlasticFs.Writable.Tree.CreateWorkspaceContentFromTreeContent.Create(DateTime.Now, tree, null);
+                global::PlasticFs.Writable.SharedCache.FileCache cache =
+                    global::PlasticFs.Writable.SharedCache.FileCache.BuildEmptyWithoutAutomatizationsForTesting(
                         Path.Combine(server.Root, "cache"));
 
                 InitialUpdateStrategy.Run(new InitialUpdateStrategy.Info(root, 1000, ulong.MaxValue,
