@@ -199,6 +199,7 @@ namespace PlasticFs.Writable
                                 DateTime.Now,
                                 newSelectorTree,
                                 oldTree,
+                                info.WorkspaceContent.GetChangesTree(),
                                 info.ShowNotification);
 
                             // The diff is only needed to tell the dirty-file tracker which paths
