@@ -70,6 +70,17 @@ namespace PlasticFs.Tests
                 Notifications);
         }
 
+        internal bool RenameOver(string src, string dst)
+        {
+            return ApplyNodeOperation.TryRenameWithOverride(
+                Root, Find(src), Find(dst), Find(GetParentWinFspPath.Get(src)), Find(GetParentWinFspPath.Get(dst)),
+                src, dst, Path.GetFileName(dst), Components.WkLocalFiles, Components.WorkspaceInfo,
+                WorkingBranch, new LockItem(), new UnlockItem(), SaveAsPrivate(), Changes, SpecialEdits,
+                new LastCreatedFiles(Cache, Components.WkLocalFiles, FlexibleBufferPool.Shared),
+                LockPid, 1, Components.WkTree, Components.WkChangesTree, null, new LocalItemIdSequencer(),
+                Notifications);
+        }
+
         internal bool Delete(string path)
         {
             return ApplyNodeOperation.TryDelete(
@@ -146,7 +157,7 @@ namespace PlasticFs.Tests
     [Collection("client.conf")]
     public class WorkspaceChangesTests
     {
-        static BuiltWorkspace Mount(string treeSpec = "br:/main@game@local")
+        static BuiltWorkspace Mount()
         {
             ServerFolder server = new ServerFolder("alice");
             server.Write("game/1/readme.txt", "hello");
@@ -159,7 +170,11 @@ namespace PlasticFs.Tests
             server.Write("game/2/src/c.c", "int c;\n");
             server.Write("game/2/docs/guide.txt", "read me first, then the code");
             server.Write("game/branches", "/main 1\n/main/task 1 2\n");
-            return new BuiltWorkspace(server, treeSpec);
+            server.Write("game/1.xlinks", "/lib engine 1 readonly\n/ext engine 1 writable\n");
+            server.Write("game/2.xlinks", "/lib engine 1 readonly\n/ext engine 1 writable\n");
+            server.Write("engine/1/core.h", "#pragma once\n");
+            server.Write("engine/branches", "/main 1\n");
+            return new BuiltWorkspace(server, "br:/main@game@local");
         }
 
         [Fact]
@@ -171,7 +186,7 @@ namespace PlasticFs.Tests
                 Assert.True(wk.Components.IsNewlyCreated);
                 Assert.Equal(1, content.GetChangesetId());
                 Assert.Equal(
-                    new[] { ".plastic", ".status", "docs", "readme.txt", "src" },
+                    new[] { ".plastic", ".status", "docs", "ext", "lib", "readme.txt", "src" },
                     wk.Root.GetChildrenCopy().Select(n => n.Name).OrderBy(n => n, StringComparer.Ordinal));
                 Assert.Equal(5UL, wk.Find("/readme.txt").GetFileInfo().FileSize);
                 Assert.Equal(7UL, wk.Find("/src/a.c").GetFileInfo().FileSize);
@@ -180,6 +195,7 @@ namespace PlasticFs.Tests
                 Assert.NotNull(wk.Find("/.plastic/plastic.selector"));
             }
         }
+
         static readonly string[] LocalChanges =
         {
             "Checkedout, Changed /src/a.c", "Moved /docs/b.c from /src/b.c", "Deleted /readme.txt", "Private /src/notes.txt"
@@ -228,6 +244,61 @@ namespace PlasticFs.Tests
                 Assert.NotNull(wk.Find("/docs/b.c"));
                 Assert.NotNull(wk.Find("/src/notes.txt"));
                 Assert.Equal(LocalChanges, wk.Status());
+            }
+        }
+
+        [Fact]
+        public void EditorSavesBecomeEditsOfTheControlledItem()
+        {
+            using (BuiltWorkspace wk = Mount())
+            {
+                // Deleted, then a new file renamed into its place.
+                Assert.True(wk.Delete("/src/a.c"));
+                wk.CreatePrivate("/src/a.c.new", "int a = 2;\n");
+                Assert.True(wk.Rename("/src/a.c.new", "/src/a.c"));
+
+                // Renamed to a temporary name (checked out on the way), then a new file renamed
+                // into its place.
+                Assert.True(wk.Rename("/src/b.c", "/src/b.c~1.tmp"));
+                Assert.True(wk.Find("/src/b.c~1.tmp").ControlledInfo.IsCheckedOut);
+                wk.CreatePrivate("/src/b.c.new", "int b = 2;\n");
+                Assert.True(wk.Rename("/src/b.c.new", "/src/b.c"));
+
+                // A new file renamed over it.
+                wk.CreatePrivate("/docs/guide.new", "read me last");
+                Assert.True(wk.RenameOver("/docs/guide.new", "/docs/guide.txt"));
+
+                // A moved file keeps its item; the private folder it goes into is added.
+                wk.Find("/").CreateChild("old").InitPrivate(DateTime.Now, FileAttributes.Directory);
+                Assert.True(wk.Rename("/readme.txt", "/old/readme.txt"));
+
+                Assert.Empty(wk.Notifications.Shown);
+                Assert.Equal(new[]
+                    {
+                        "Checkedout, Changed /src/a.c", "Checkedout, Changed /src/b.c",
+                        "Checkedout, Changed /docs/guide.txt", "Added /old", "Moved /old/readme.txt from /readme.txt",
+                        "Private /src/b.c~1.tmp",
+                    },
+                    wk.Status());
+            }
+        }
+
+        [Fact]
+        public void AReadOnlyXlinksItemsStayAsTheyAreAndAWritableOnesCanBeCheckedOut()
+        {
+            using (BuiltWorkspace wk = Mount())
+            {
+                Assert.False(wk.Checkout("/lib/core.h"));
+                Assert.False(wk.Delete("/lib/core.h"));
+                Assert.False(wk.Rename("/lib", "/engine"));
+                Assert.False(wk.Rename("/src/a.c", "/lib/a.c"));
+                Assert.Equal(4, wk.Notifications.Shown.Count);
+                Assert.NotNull(wk.Find("/lib/core.h"));
+                Assert.NotNull(wk.Find("/src/a.c"));
+                Assert.Empty(wk.Status());
+
+                Assert.True(wk.Checkout("/ext/core.h"));
+                Assert.Equal(new[] { "Checkedout /ext/core.h" }, wk.Status());
             }
         }
     }
