@@ -150,11 +150,12 @@ namespace PlasticFs.Writable
                         return;
                     }
 
-                    // The item access recorder and the downloader follow the repository, so they
-                    // are redirected before the new tree is used.
+                    // The item access recorder (absent when access bindings are off) and the
+                    // downloader follow the repository, so they are redirected before the new tree
+                    // is used.
                     if (!oldRepositorySpec.Equals(newRepositorySpec))
                     {
-                        info.RecordItemAccess.ChangeRepository(
+                        info.RecordItemAccess?.ChangeRepository(
                             newRepositorySpec,
                             newSelectorTree.Tree.RevInfo.RepId);
 

@@ -29,6 +29,7 @@ namespace PlasticFs.Tests
         internal readonly string Root = Path.Combine(
             Path.GetTempPath(), "plasticfs-fs-" + Guid.NewGuid());
         internal readonly Notifications Notifications = new Notifications();
+        internal readonly PlasticAPI Api;
         internal PlasticFileSystem Fs;
         internal string MountPoint;
 
@@ -40,8 +41,8 @@ namespace PlasticFs.Tests
             {
                 "serverfolder=" + ServerPath(string.Empty), "user=" + user, "defaultserver=local",
             });
-            mApi = new PlasticAPI(conf);
-            mApi.Init();
+            Api = new PlasticAPI(conf);
+            Api.Init();
         }
 
         internal string ServerPath(string relativePath)
@@ -56,7 +57,8 @@ namespace PlasticFs.Tests
             File.WriteAllText(path, content);
         }
 
-        internal void Mount(string treeSpec)
+        internal void Mount(string treeSpec, Ml.GenerateMlBindings generateBindings = null,
+            Ml.TrainPredictionEngines trainEngines = null, int maxPredictedFiles = 0)
         {
             FileCache cache;
             Assert.True(FileCache.TryBuild(
@@ -65,11 +67,11 @@ namespace PlasticFs.Tests
             CacheBasePath = cache.BasePath;
 
             BuildPlasticFsDrive buildDrive = new BuildPlasticFsDrive(
-                mApi, Path.Combine(Root, "storage"), TimeSpan.FromHours(1), 2, 1, 0, -1,
-                TimeSpan.FromDays(1), null, null, 0, Notifications);
+                Api, Path.Combine(Root, "storage"), TimeSpan.FromHours(1), 2, 1, 0, -1,
+                TimeSpan.FromDays(1), generateBindings, trainEngines, maxPredictedFiles, Notifications);
 
             mWorkspaces = new RunDynamicWorkspaces(
-                cache, buildDrive, null, null, false, Notifications);
+                cache, buildDrive, generateBindings, trainEngines, false, Notifications);
 
             Assert.True(mWorkspaces.StartForSingleWorkpsaceMode(
                 treeSpec, mWorkspaceId, Path.Combine(Root, "wk")));
@@ -225,7 +227,6 @@ namespace PlasticFs.Tests
             Directory.Delete(Root, true);
         }
 
-        readonly PlasticAPI mApi;
         readonly Guid mWorkspaceId = Guid.NewGuid();
         RunDynamicWorkspaces mWorkspaces;
     }

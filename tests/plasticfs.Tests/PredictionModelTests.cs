@@ -25,16 +25,7 @@ namespace PlasticFs.Tests
                 RepId repId = RepositorySpecResolverProvider.Get().GetRepInfo(repSpec).Id;
 
                 // Item 14 is always read with item 11; items 12 and 13 go together, never with 11.
-                BindedItemsCollection bindings = BindedItemsCollection.BuildEmpty();
-                foreach (uint[] pair in new[] { new uint[] { 11, 14 }, new uint[] { 14, 11 }, new uint[] { 12, 13 }, new uint[] { 13, 12 } })
-                    bindings.Add(repId, "local", pair[0], repId, "local", pair[1]);
-                string bindingsFile = Path.Combine(server.Root, "access.bindings");
-                using (FileStream stream = File.Create(bindingsFile))
-                {
-                    int written;
-                    BindedItemsSerialization.SerializeToStream(stream, bindings, 4194304, 0, out written);
-                }
-                UploadBindings.FromFiles("local", repId, new List<string> { bindingsFile });
+                PutBindingsOnServer(server.Root, repId, 11, 14, 12, 13);
 
                 string modelsDir = Path.Combine(server.Root, "models");
                 AssertRanksCompanionFirst(modelsDir, repSpec, repId);
@@ -45,22 +36,59 @@ namespace PlasticFs.Tests
             }
         }
 
+        /// <summary>
+        /// Uploads bindings of each item with its companion both ways: pairs of (item, companion).
+        /// </summary>
+        internal static void PutBindingsOnServer(string root, RepId repId, params uint[] pairs)
+        {
+            BindedItemsCollection bindings = BindedItemsCollection.BuildEmpty();
+            for (int i = 0; i < pairs.Length; i += 2)
+            {
+                bindings.Add(repId, "local", pairs[i], repId, "local", pairs[i + 1]);
+                bindings.Add(repId, "local", pairs[i + 1], repId, "local", pairs[i]);
+            }
+            string bindingsFile = Path.Combine(root, "access.bindings");
+            using (FileStream stream = File.Create(bindingsFile))
+            {
+                int written;
+                BindedItemsSerialization.SerializeToStream(stream, bindings, 4194304, 0, out written);
+            }
+            UploadBindings.FromFiles("local", repId, new List<string> { bindingsFile });
+        }
+
+        /// <summary>
+        /// Trains (or loads) the repository's model into modelsDir as the program's timer does.
+        /// </summary>
+        internal static TrainPredictionEngines TrainEngines(string modelsDir, RepositorySpec repSpec, RepId repId)
+        {
+            TrainPredictionEngines engines = new TrainPredictionEngines(
+                modelsDir, TimeSpan.FromMilliseconds(100), TimeSpan.FromHours(1), TimeSpan.FromDays(1));
+            engines.AddRepository(repSpec, repId);
+            FileIndex fileIndex;
+            FilePredictionEngine engine;
+            WaitForEngine(engines, repSpec, repId, out fileIndex, out engine);
+            return engines;
+        }
+
+        internal static void WaitForEngine(TrainPredictionEngines engines, RepositorySpec repSpec,
+            RepId repId, out FileIndex fileIndex, out FilePredictionEngine engine)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!engines.TryGetPredictionEngine(repSpec, repId, out fileIndex, out engine)
+                && watch.Elapsed < TimeSpan.FromSeconds(60))
+            {
+                Thread.Sleep(50);
+            }
+            Assert.NotNull(engine);
+        }
+
         static void AssertRanksCompanionFirst(string modelsDir, RepositorySpec repSpec, RepId repId)
         {
-            using (TrainPredictionEngines engines = new TrainPredictionEngines(
-                modelsDir, TimeSpan.FromMilliseconds(100), TimeSpan.FromHours(1), TimeSpan.FromDays(1)))
+            using (TrainPredictionEngines engines = TrainEngines(modelsDir, repSpec, repId))
             {
-                engines.AddRepository(repSpec, repId);
-
-                FileIndex fileIndex = null;
-                FilePredictionEngine engine = null;
-                Stopwatch watch = Stopwatch.StartNew();
-                while (!engines.TryGetPredictionEngine(repSpec, repId, out fileIndex, out engine)
-                    && watch.Elapsed < TimeSpan.FromSeconds(60))
-                {
-                    Thread.Sleep(50);
-                }
-                Assert.NotNull(engine);
+                FileIndex fileIndex;
+                FilePredictionEngine engine;
+                engines.TryGetPredictionEngine(repSpec, repId, out fileIndex, out engine);
 
                 byte location;
                 Assert.True(fileIndex.TryGetItemLocationIndex(new ItemLocation(repId, "local"), out location));

@@ -1,0 +1,131 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+using Codice.Client.Common;
+using Codice.CM.Common;
+using PlasticFs.Ml;
+using Xunit;
+
+namespace PlasticFs.Tests
+{
+    /// <summary>
+    /// Predictive download on a mounted workspace: reads recorded into bindings uploaded to the
+    /// server, and a read that brings the files the model pairs with it into the shared cache.
+    /// </summary>
+    [Collection("client.conf")]
+    public class PredictiveDownloadTests
+    {
+        static MountedWorkspace GameOnServer()
+        {
+            MountedWorkspace wk = new MountedWorkspace();
+            wk.WriteOnServer("game/1/a.txt", "alpha");
+            wk.WriteOnServer("game/1/b.txt", "bravo");
+            wk.WriteOnServer("game/1/c.txt", "charlie");
+            wk.WriteOnServer("game/1/d.txt", "delta");
+            wk.WriteOnServer("game/branches", "/main 1\n");
+            return wk;
+        }
+
+        static uint ItemId(MountedWorkspace wk, string name)
+        {
+            return (uint)wk.Api.GetTreeContentFromSpec("br:/main@game@local", "/", true)
+                .Tree.Children.Single(n => n.Name == name).RevInfo.ItemId;
+        }
+
+        static bool IsInSharedCache(MountedWorkspace wk, string content)
+        {
+            return Directory.GetFiles(wk.CacheBasePath, "*.*", SearchOption.AllDirectories)
+                .Any(f => File.ReadAllText(f) == content);
+        }
+
+        [Fact]
+        public void FilesReadWithinTheThresholdMakeABindingUploadedToTheServer()
+        {
+            using (MountedWorkspace wk = GameOnServer())
+            {
+                GenerateMlBindings generateBindings = new GenerateMlBindings(
+                    Path.Combine(wk.Root, "bindings"), TimeSpan.FromSeconds(2), TimeSpan.FromHours(1));
+                generateBindings.Start();
+                wk.Mount("br:/main@game@local", generateBindings);
+
+                wk.ReadAll("/a.txt");
+                wk.ReadAll("/b.txt");
+                wk.ReadAll("/b.txt");
+                // c is read past the threshold after b, so it pairs with nothing.
+                Thread.Sleep(2500);
+                wk.ReadAll("/c.txt");
+
+                // Unmounting stops the worker, whose last pass builds and uploads the bindings.
+                wk.Unmount();
+
+                string uploaded = Assert.Single(Directory.GetFiles(wk.ServerPath("game/bindings")));
+                using (FileStream stream = File.OpenRead(uploaded))
+                {
+                    BindedItems binding = Assert.Single(
+                        BindedItemsSerialization.DeserializeFromStream(stream).GetBindedItems());
+                    Assert.Equal(ItemId(wk, "a.txt"), binding.MainItem.ItemId);
+                    Assert.Equal(ItemId(wk, "b.txt"), binding.TiedItem.ItemId);
+                }
+                Assert.Empty(Directory.GetFiles(
+                    Path.Combine(wk.Root, "bindings"), "*", SearchOption.AllDirectories));
+            }
+        }
+
+        [Fact]
+        public void ReadingAnUncachedFileDownloadsItsPredictedCompanionIntoTheSharedCache()
+        {
+            using (MountedWorkspace wk = GameOnServer())
+            {
+                RepositorySpec repSpec = RepositorySpec.BuildFromNameAndResolvedServer("game", "local");
+                RepId repId = RepositorySpecResolverProvider.Get().GetRepInfo(repSpec).Id;
+                PredictionModelTests.PutBindingsOnServer(wk.Root, repId,
+                    ItemId(wk, "a.txt"), ItemId(wk, "b.txt"), ItemId(wk, "c.txt"), ItemId(wk, "d.txt"));
+
+                // Trained and saved earlier; the mount's own engines load it from disk.
+                string modelsDir = Path.Combine(wk.Root, "models");
+                PredictionModelTests.TrainEngines(modelsDir, repSpec, repId).Dispose();
+
+                TrainPredictionEngines engines = new TrainPredictionEngines(
+                    modelsDir, TimeSpan.Zero, TimeSpan.FromMilliseconds(500), TimeSpan.FromDays(1));
+                wk.Mount("br:/main@game@local", null, engines, 1);
+                FileIndex fileIndex;
+                FilePredictionEngine engine;
+                PredictionModelTests.WaitForEngine(engines, repSpec, repId, out fileIndex, out engine);
+
+                Assert.Equal("alpha", wk.ReadAll("/a.txt"));
+
+                Stopwatch watch = Stopwatch.StartNew();
+                while (!IsInSharedCache(wk, "bravo") && watch.Elapsed < TimeSpan.FromSeconds(30))
+                    Thread.Sleep(50);
+                Assert.True(IsInSharedCache(wk, "bravo"));
+                // One predicted file at most, and c and d never go with a.
+                Assert.False(IsInSharedCache(wk, "charlie"));
+                Assert.False(IsInSharedCache(wk, "delta"));
+            }
+        }
+
+        [Fact]
+        public void WithAccessBindingsOffTheWorkspaceStillSwitchesToAnotherRepository()
+        {
+            using (MountedWorkspace wk = GameOnServer())
+            {
+                wk.WriteOnServer("engine/1/e.txt", "echo");
+                wk.WriteOnServer("engine/branches", "/main 1\n");
+                wk.Mount("br:/main@game@local");
+
+                wk.WriteAll("/.plastic/plastic.selector",
+                    wk.ReadAll("/.plastic/plastic.selector").Replace("game", "engine"));
+
+                Stopwatch watch = Stopwatch.StartNew();
+                while (!wk.List("/").ContainsKey("e.txt"))
+                {
+                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), wk.Notifications.All());
+                    Thread.Sleep(50);
+                }
+            }
+        }
+    }
+}
