@@ -13,7 +13,8 @@ namespace PlasticFs.Install
             using (RegistryKey uninstallKey = Registry.LocalMachine.OpenSubKey(
                 @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall"))
             {
-                foreach (string productKeyName in uninstallKey.GetSubKeyNames())
+                // The key always exists on Windows; Mono's registry has it only once written.
+                foreach (string productKeyName in uninstallKey?.GetSubKeyNames() ?? new string[0])
                 {
                     using (RegistryKey productKey = uninstallKey.OpenSubKey(productKeyName))
                     {
