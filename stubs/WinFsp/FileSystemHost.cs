@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 
 using Fsp.Interop;
 
@@ -124,6 +125,52 @@ namespace Fsp
             }
         }
 
+        // OS side: the content of a file under a mount point, read through its volume's callbacks
+        // as the OS reads one (open, read, cleanup, close); null when no volume holds the path or
+        // the volume refuses the open.
+        public static Byte[] ReadAllBytes(String FileName)
+        {
+            FileSystemHost host = null;
+
+            lock (mMounted)
+            {
+                foreach (KeyValuePair<String, FileSystemHost> mounted in mMounted)
+                    if (FileName.StartsWith(mounted.Key + System.IO.Path.DirectorySeparatorChar))
+                        host = mounted.Value;
+            }
+
+            if (host == null)
+                return null;
+
+            FileSystemBase fileSystem = host.mFileSystem;
+            Object fileNode, fileDesc;
+            FileInfo fileInfo;
+            String normalizedName;
+
+            if (fileSystem.Open(FileName.Substring(host.mMountPoint.Length), 0, GENERIC_READ,
+                    out fileNode, out fileDesc, out fileInfo, out normalizedName) < 0)
+                return null;
+
+            IntPtr buffer = Marshal.AllocHGlobal((Int32)fileInfo.FileSize + 1);
+
+            try
+            {
+                UInt32 read;
+                if (fileSystem.Read(fileNode, fileDesc, buffer, 0, (UInt32)fileInfo.FileSize, out read) < 0)
+                    read = 0;
+
+                Byte[] result = new Byte[read];
+                Marshal.Copy(buffer, result, 0, (Int32)read);
+                return result;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+                fileSystem.Cleanup(fileNode, fileDesc, null, 0);
+                fileSystem.Close(fileNode, fileDesc);
+            }
+        }
+
         // OS side: the process that makes the operations on this thread (0: this process).
         public static void SetOperationProcessId(UInt32 ProcessId)
         {
@@ -160,6 +207,8 @@ namespace Fsp
 
             mMountPoint = null;
         }
+
+        const UInt32 GENERIC_READ = 0x80000000;
 
         readonly FileSystemBase mFileSystem;
         readonly List<NotifyInfo> mNotifications = new List<NotifyInfo>();

@@ -80,6 +80,48 @@ namespace PlasticFs.Tests
         }
 
         [Fact]
+        public void ASpecFileReadsThatRevisionsBytes()
+        {
+            using (MountedWorkspace wk = MountGame())
+            {
+                Assert.Equal("first", wk.ReadAll("/a.txt#cs_1"));
+            }
+        }
+
+        [Fact]
+        public void TheAnnotateFileShowsEachLinesAuthor()
+        {
+            using (MountedWorkspace wk = new MountedWorkspace())
+            {
+                wk.WriteOnServer("game/1/a.txt", "one\ntwo\n");
+                wk.WriteOnServer("game/2/a.txt", "one\nTWO\n");
+                wk.WriteOnServer("game/branches", "/main 1 2\n");
+                wk.WriteOnServer("game/owners", "1 alice\n2 bob\n");
+                wk.Mount("br:/main@game@local");
+
+                string[] lines = wk.ReadAll("/a.txt@annotate").Split('\n');
+
+                Assert.StartsWith("alice", lines[0]);
+                Assert.EndsWith("one", lines[0]);
+                Assert.StartsWith("bob", lines[1]);
+                Assert.EndsWith("TWO", lines[1]);
+            }
+        }
+
+        [Fact]
+        public void TheInfoFileShowsTheCachedAndPrivateSizes()
+        {
+            using (MountedWorkspace wk = MountGame())
+            {
+                wk.ReadAll("/a.txt");
+                string info = wk.ReadAll("/a.txt@info");
+
+                Assert.Contains("private: 0 ", info);
+                Assert.Contains("cached: 14 ", info);
+            }
+        }
+
+        [Fact]
         public void ASymlinkReportsItsTarget()
         {
             using (MountedWorkspace wk = new MountedWorkspace())

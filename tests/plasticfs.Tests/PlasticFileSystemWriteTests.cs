@@ -58,6 +58,36 @@ namespace PlasticFs.Tests
         }
 
         [Fact]
+        public void TheStatusFilesListTheChangedPrivateMovedAndDeletedItems()
+        {
+            using (MountedWorkspace wk = new MountedWorkspace())
+            {
+                wk.WriteOnServer("game/1/a.txt", "first");
+                wk.WriteOnServer("game/1/b.txt", "bee");
+                wk.WriteOnServer("game/1/c.txt", "sea");
+                wk.WriteOnServer("game/branches", "/main 1\n");
+                wk.Mount("br:/main@game@local");
+
+                wk.Close(wk.Create("/new.txt"));
+                wk.WriteAll("/a.txt", "edited");
+                Rename(wk, "/b.txt", "/b2.txt");
+                wk.Delete("/c.txt");
+
+                string status = wk.ReadAll("/.status");
+                Assert.StartsWith("br:/main@game@local (cs:1 - head)", status);
+                Assert.Contains("CO+CH  a.txt", status);
+                Assert.Contains("MV     b2.txt (from b.txt)", status);
+                Assert.Contains("DE     c.txt", status);
+                Assert.Contains("PR     new.txt", status);
+
+                string wkstatus = wk.ReadAll("/.plastic/plastic.wkstatus");
+                Assert.Contains("Moved\tenText\t" + Path.Combine(wk.MountPoint, "b2.txt") + "\t" +
+                    Path.Combine(wk.MountPoint, "b.txt"), wkstatus);
+                Assert.Contains("Private\tenText\t" + Path.Combine(wk.MountPoint, "new.txt"), wkstatus);
+            }
+        }
+
+        [Fact]
         public void ANewSelectorSwitchesTheTreeAndKeepsALocalChange()
         {
             using (MountedWorkspace wk = new MountedWorkspace())

@@ -17,7 +17,7 @@ namespace PlasticFs.Writable.Dynamic
     {
         /// <summary>
         /// Returns -1 when the path has no '#' or the revision cannot be resolved, and 0 once the
-        /// file has been fetched into the cache.
+        /// file has been fetched into the cache, at cachedFilePath.
         /// </summary>
         internal static int CreateFile(
             string path,
@@ -30,8 +30,11 @@ namespace PlasticFs.Writable.Dynamic
             PlasticAPI api,
             FsRequestStats fsRequestStats,
             RecordItemAccess recordItemAccess,
-            IShowNotification showNotification)
+            IShowNotification showNotification,
+            out string cachedFilePath)
         {
+            cachedFilePath = null;
+
             if (path.IndexOf('#') < 0)
                 return -1;
 
@@ -50,11 +53,23 @@ namespace PlasticFs.Writable.Dynamic
             if (revInfo == null)
                 return -1;
 
-            fileCache.GetFile(
+            cachedFilePath = fileCache.GetFile(
                 controlledNode.RepSpec, revInfo, path, fileDownloader,
                 fsRequestStats, recordItemAccess, showNotification);
 
             return 0;
+        }
+
+        /// <summary>
+        /// A path with a '#' after the path of a controlled item; its spec is resolved on open.
+        /// </summary>
+        internal static bool IsSpecFile(Tree.Node tree, string path)
+        {
+            if (path.IndexOf('#') < 0)
+                return false;
+
+            Tree.Node node = GetNode(path, tree);
+            return node != null && node.ControlledInfo != null;
         }
 
         static Tree.Node GetNode(string fileName, Tree.Node tree)

@@ -19,6 +19,7 @@ namespace PlasticFs.Writable.WinFsp
             HistoryFile,
             InfoFile,
             AnnotateFile,
+            SpecFile,
         }
 
         internal readonly Node Node;

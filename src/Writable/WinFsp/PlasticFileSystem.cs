@@ -31,8 +31,8 @@ namespace PlasticFs.Writable.WinFsp
     /// The mounted workspace as WinFsp calls it. Paths come rooted at the volume ("\src\a.cs").
     /// Each callback finds its node in the workspace tree and hands the work to the classes that
     /// know it: OpenNodeFileStream for content, ApplyNodeOperation for changes (under the
-    /// workspace write lock), the virtual files of .plastic and the dynamic @hist, @info and
-    /// @annotate files.
+    /// workspace write lock), the virtual files of .plastic and the dynamic @hist, @info,
+    /// @annotate and #spec files.
     /// </summary>
     internal class PlasticFileSystem : FileSystemBase,
         PlasticSelector.INotifySelectorChanged, ISymlinkFileSystem
@@ -196,7 +196,8 @@ namespace PlasticFs.Writable.WinFsp
                 fileAttributes = (uint)FileAttributes.Directory;
             else if (History.IsHistoryFile(root, fileName) ||
                      InfoFiles.IsInfoFile(root, fileName) ||
-                     AnnotateFiles.IsAnnotateFile(root, fileName))
+                     AnnotateFiles.IsAnnotateFile(root, fileName) ||
+                     SpecNode.IsSpecFile(root, fileName))
                 fileAttributes = (uint)FileAttributes.ReadOnly;
             else
                 return NtStatus.STATUS_OBJECT_NAME_NOT_FOUND;
@@ -245,8 +246,10 @@ namespace PlasticFs.Writable.WinFsp
                     return result;
 
                 // The content is fetched (and a controlled file checked out for writing) only when
-                // the handle reads or writes data; attribute-only opens never download.
-                if (!context.Node.IsDirectory() && GrantedAccess.IsFileContentNeeded(rights))
+                // the handle reads or writes data; attribute-only opens never download. A spec
+                // file comes with its stream.
+                if (context.Stream == null && !context.Node.IsDirectory() &&
+                    GrantedAccess.IsFileContentNeeded(rights))
                 {
                     result = OpenStream(
                         context, GrantedAccess.IsWriteContentAllowed(rights));
@@ -1033,6 +1036,23 @@ namespace PlasticFs.Writable.WinFsp
             {
                 context = new FileContext(
                     dynamicNode, fileName, FileContext.Kind.AnnotateFile, rights);
+                return NtStatus.STATUS_SUCCESS;
+            }
+
+            // "a.txt#cs_1": that revision, read-only, straight from the shared cache.
+            string specFilePath;
+
+            if (GrantedAccess.IsReadAccess(rights) && SpecNode.CreateFile(
+                    fileName, FileShare.Read, FileMode.Open, FileOptions.None, root,
+                    mFileCache, mFileDownloader, mPlasticApi, mFsRequestStats,
+                    mRecordItemAccess, mShowNotification, out specFilePath) == 0)
+            {
+                dynamicNode = Node.BuildPrivateNode(
+                    DateTime.Now, GetNameFromWinFspPath.Get(fileName), FileAttributes.ReadOnly);
+                context = new FileContext(
+                    dynamicNode, fileName, FileContext.Kind.SpecFile, rights);
+                context.Stream = BuildFileStream.Build(specFilePath, FileMode.Open, FileAccess.Read);
+                dynamicNode.UpdateSize(context.Stream.Length);
                 return NtStatus.STATUS_SUCCESS;
             }
 

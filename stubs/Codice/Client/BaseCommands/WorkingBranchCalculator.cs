@@ -3,11 +3,13 @@
 // repository.
 using System.IO;
 using System.Linq;
+using System.Text;
 
 using Codice.Client.Common;
 using Codice.CM.Common;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Selectors;
+using Fsp;
 
 namespace Codice.Client.BaseCommands
 {
@@ -15,10 +17,7 @@ namespace Codice.Client.BaseCommands
     {
         public static BranchInfo GetWorkingBranch(WorkspaceInfo wkInfo, MountPointWithPath mount)
         {
-            string selectorPath = Path.Combine(
-                Path.Combine(wkInfo.ClientPath, ClientConfig.Get().GetWkConfigDir()), "plastic.selector");
-
-            RepositorySelector rule = SelectorManager.ParseSelector(File.ReadAllText(selectorPath))
+            RepositorySelector rule = SelectorManager.ParseSelector(WorkspaceSelectorFile.Read(wkInfo))
                 .Selectors.FirstOrDefault(s => SelectorHandler.Get().GetSelectorRepSpec(s.name).Equals(mount.RepSpec));
             if (rule == null)
                 return null;
@@ -26,6 +25,23 @@ namespace Codice.Client.BaseCommands
             RepId repId = RepositorySpecResolverProvider.Get().GetRepInfo(mount.RepSpec).Id;
             return CmConnection.Get().GetBranchHandler(mount.RepSpec.Server)
                 .GetBranchInfoByName(repId, rule.items[0].checkout.name);
+        }
+    }
+
+    // The workspace's selector file: on disk, or served by the volume mounted at the workspace's
+    // path, as the OS would hand it over; null when neither holds it.
+    internal static class WorkspaceSelectorFile
+    {
+        internal static string Read(WorkspaceInfo wkInfo)
+        {
+            string selectorPath = Path.Combine(
+                Path.Combine(wkInfo.ClientPath, ClientConfig.Get().GetWkConfigDir()), "plastic.selector");
+
+            if (File.Exists(selectorPath))
+                return File.ReadAllText(selectorPath);
+
+            byte[] content = FileSystemHost.ReadAllBytes(selectorPath);
+            return content == null ? null : Encoding.UTF8.GetString(content);
         }
     }
 }

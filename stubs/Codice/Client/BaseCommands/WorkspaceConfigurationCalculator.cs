@@ -1,8 +1,6 @@
 // Stand-in for the client library's reading of what a workspace is loaded from, taken from its
 // selector file (.plastic/plastic.selector, read by SelectorManager): the repository and the
 // branch, changeset or label of its first rule. Working modes: BR, CS, LB.
-using System.IO;
-
 using Codice.CM.Common;
 using Codice.CM.Common.Selectors;
 using Codice.Client.Common;
@@ -13,13 +11,12 @@ namespace Codice.Client.BaseCommands
     {
         public void Calculate(WorkspaceInfo wkInfo, bool bUseCache)
         {
-            string selectorPath = Path.Combine(
-                Path.Combine(wkInfo.ClientPath, ClientConfig.Get().GetWkConfigDir()), "plastic.selector");
+            string selector = WorkspaceSelectorFile.Read(wkInfo);
 
-            if (!File.Exists(selectorPath))
+            if (selector == null)
                 return;
 
-            RepositorySelector rule = SelectorManager.ParseSelector(File.ReadAllText(selectorPath)).Selectors[0];
+            RepositorySelector rule = SelectorManager.ParseSelector(selector).Selectors[0];
             ItemSelector item = rule.items[0];
             mRepository = rule.name;
 
