@@ -56,7 +56,7 @@ namespace PlasticFs.AlnoVex
         }
 
         /// <summary>
-        /// Replies with an empty PrefetchHintRequest once prefetching ends. HandleTaskResult then
+        /// Replies with an empty PrefetchHintResponse once prefetching ends. HandleTaskResult then
         /// sends the completion.
         /// </summary>
         async Task PrefetchHintRequestAsync(ServiceTransaction sTx)
@@ -66,7 +66,7 @@ namespace PlasticFs.AlnoVex
             // With no paths, the same empty reply is sent without touching the file system.
             if (request.Requests.Count == 0)
             {
-                await sTx.Tx.SendAsync(new PrefetchHintRequest(), false, CancellationToken.None).ConfigureAwait(false);
+                await sTx.Tx.SendAsync(new PrefetchHintResponse(), false, CancellationToken.None).ConfigureAwait(false);
                 return;
             }
 
@@ -82,7 +82,7 @@ namespace PlasticFs.AlnoVex
             PathUtil.AbsolutePathToWinFspPath(PathUtil.NormalizePath(request.PathsRelativeTo), m_Root, out relativePath);
 
             await m_PlasticFS.PrefetchPathsAsync(relativePath, pathJobs).ConfigureAwait(false);
-            await sTx.Tx.SendAsync(new PrefetchHintRequest(), false, CancellationToken.None).ConfigureAwait(false);
+            await sTx.Tx.SendAsync(new PrefetchHintResponse(), false, CancellationToken.None).ConfigureAwait(false);
         }
 
         void Handler_PrefetchHintRequest(ServiceTransaction sTx)

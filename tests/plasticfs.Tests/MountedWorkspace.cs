@@ -67,7 +67,7 @@ namespace PlasticFs.Tests
             CacheBasePath = cache.BasePath;
 
             BuildPlasticFsDrive buildDrive = new BuildPlasticFsDrive(
-                Api, Path.Combine(Root, "storage"), TimeSpan.FromHours(1), 2, 1, 0, -1,
+                Api, Path.Combine(Root, "storage"), TimeSpan.FromHours(1), 2, 1, 0, 2,
                 TimeSpan.FromDays(1), generateBindings, trainEngines, maxPredictedFiles, Notifications);
 
             mWorkspaces = new RunDynamicWorkspaces(

@@ -20,6 +20,7 @@ namespace PlasticFs.Writable.WinFsp
             InfoFile,
             AnnotateFile,
             SpecFile,
+            DotVirtual,
         }
 
         internal readonly Node Node;

@@ -7,6 +7,7 @@ using System.Security.AccessControl;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Threading.Tasks.Dataflow;
 
 using Codice.Client.Common;
 using Codice.CM.Common;
@@ -15,6 +16,10 @@ using Codice.Utils.Buffers;
 
 using Fsp;
 using Fsp.Interop;
+
+using PlasticFs.AlnoVex;
+using PlasticFs.AlnoVex.Logging;
+using PlasticFs.AlnoVex.Shared;
 
 using PlasticFs.Writable.BranchExpansion;
 using PlasticFs.Writable.Dynamic;
@@ -141,12 +146,31 @@ namespace PlasticFs.Writable.WinFsp
             if (lockNode != null)
                 mWorkspaceLockPid = ReadWorkspaceLockPid(lockNode);
 
+            // The local service of the editor integrations, which find its port in .virtual.
+            BufferBlock<NewTransactionRequest> transactions = new BufferBlock<NewTransactionRequest>();
+            ILogger serviceLog = new LogWrapperLogger();
+            mServiceToken = new CancellationTokenSource();
+            mServiceBindings = new ServiceAPIBindings(
+                serviceLog, this, mWkInfo.ClientPath.TrimEnd(Path.DirectorySeparatorChar));
+            mServiceServer = new TransactionServer(
+                serviceLog, HandshakeCodes.kVirtualHandshakeName, transactions);
+            mServiceRun = Task.Factory.StartNew(
+                () => mServiceBindings.Run(transactions, serviceLog, mServiceToken.Token),
+                TaskCreationOptions.LongRunning);
+            mDotVirtual = DotVirtual.Build(mServiceServer.Port, mUnityDebugPrintLevel, mLocalFiles);
+
             mLog.InfoFormat("Workspace '{0}' mounted on '{1}'", mWkInfo.Name, mWkInfo.ClientPath);
             return NtStatus.STATUS_SUCCESS;
         }
 
         public override void Unmounted(object host)
         {
+            mDotVirtual.Delete();
+            mServiceServer.Dispose();
+            mServiceToken.Cancel();
+            mServiceRun.Wait();
+            mServiceBindings.Dispose();
+
             mLog.InfoFormat("Workspace '{0}' unmounted", mWkInfo.Name);
         }
 
@@ -192,6 +216,8 @@ namespace PlasticFs.Writable.WinFsp
 
             if (node != null)
                 fileAttributes = node.GetFileInfo().FileAttributes;
+            else if (IsDotVirtual(fileName))
+                fileAttributes = mDotVirtual.Node.GetFileInfo().FileAttributes;
             else if (History.IsHistoryDirectory(root, fileName))
                 fileAttributes = (uint)FileAttributes.Directory;
             else if (History.IsHistoryFile(root, fileName) ||
@@ -1013,6 +1039,13 @@ namespace PlasticFs.Writable.WinFsp
                 return NtStatus.STATUS_SUCCESS;
             }
 
+            if (IsDotVirtual(fileName))
+            {
+                context = new FileContext(
+                    mDotVirtual.Node, fileName, FileContext.Kind.DotVirtual, rights);
+                return NtStatus.STATUS_SUCCESS;
+            }
+
             Node dynamicNode;
 
             if (mHistory.TryCreate(
@@ -1346,6 +1379,12 @@ namespace PlasticFs.Writable.WinFsp
                 ClientConfig.Get().GetWkConfigDir()) == node;
         }
 
+        bool IsDotVirtual(string fileName)
+        {
+            return mDotVirtual != null && DotVirtual.IsDotVirtualFile(fileName) &&
+                GetParentWinFspPath.Get(fileName) == ROOT_PATH;
+        }
+
         static bool IsWritableKind(FileContext context)
         {
             return context.NodeKind == FileContext.Kind.Tree ||
@@ -1485,6 +1524,12 @@ namespace PlasticFs.Writable.WinFsp
         readonly History mHistory = new History();
         readonly InfoFiles mInfoFiles = new InfoFiles();
         readonly AnnotateFiles mAnnotateFiles = new AnnotateFiles();
+
+        DotVirtual mDotVirtual;
+        TransactionServer mServiceServer;
+        ServiceAPIBindings mServiceBindings;
+        CancellationTokenSource mServiceToken;
+        Task mServiceRun;
 
         IMarkFilesAsDirty mMarkFilesAsDirty;
         volatile int mWorkspaceLockPid = WorkspaceLock.None;
