@@ -85,6 +85,13 @@ namespace PlasticFs.Tests
             using (MountedWorkspace wk = MountGame())
             {
                 Assert.Equal("first", wk.ReadAll("/a.txt#cs_1"));
+
+                // The OS asks before it opens or creates: only a spec that parses is there.
+                uint attributes;
+                byte[] descriptor = null;
+                Assert.Equal(0, wk.Fs.GetSecurityByName(MountedWorkspace.P("/a.txt#cs_1"), out attributes, ref descriptor));
+                Assert.Equal(NtStatus.STATUS_OBJECT_NAME_NOT_FOUND,
+                    wk.Fs.GetSecurityByName(MountedWorkspace.P("/a.txt#backup"), out attributes, ref descriptor));
             }
         }
 

@@ -61,15 +61,17 @@ namespace PlasticFs.Writable.Dynamic
         }
 
         /// <summary>
-        /// A path with a '#' after the path of a controlled item; its spec is resolved on open.
+        /// A controlled file's path, a '#' and a spec that parses; the spec is resolved on open.
         /// </summary>
-        internal static bool IsSpecFile(Tree.Node tree, string path)
+        internal static bool IsSpecFile(Tree.Node tree, string path, PlasticAPI api)
         {
             if (path.IndexOf('#') < 0)
                 return false;
 
             Tree.Node node = GetNode(path, tree);
-            return node != null && node.ControlledInfo != null;
+            return node != null && !node.IsDirectory() && node.ControlledInfo != null &&
+                api.GetPathRevSpec(path.Substring(
+                    path.LastIndexOf(Path.DirectorySeparatorChar) + 1).Replace('_', ':')) != null;
         }
 
         static Tree.Node GetNode(string fileName, Tree.Node tree)

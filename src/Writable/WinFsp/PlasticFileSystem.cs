@@ -223,7 +223,7 @@ namespace PlasticFs.Writable.WinFsp
             else if (History.IsHistoryFile(root, fileName) ||
                      InfoFiles.IsInfoFile(root, fileName) ||
                      AnnotateFiles.IsAnnotateFile(root, fileName) ||
-                     SpecNode.IsSpecFile(root, fileName))
+                     SpecNode.IsSpecFile(root, fileName, mPlasticApi))
                 fileAttributes = (uint)FileAttributes.ReadOnly;
             else
                 return NtStatus.STATUS_OBJECT_NAME_NOT_FOUND;
