@@ -1,8 +1,9 @@
 using System;
 
 using Codice.Client.Commands.Tree;
-using Codice.Client.Common;
 using Codice.CM.Common;
+
+using PlasticFs.Writable.WkTree;
 
 namespace PlasticFs.Writable.Tree
 {
@@ -94,17 +95,7 @@ namespace PlasticFs.Writable.Tree
 
         static TreeChangedNode GetLiveChild(TreeChangedNode chgDir, string name)
         {
-            if (chgDir == null)
-                return null;
-
-            foreach (TreeChangedNode chgChild in chgDir.Children)
-            {
-                if (!chgChild.Deleted && chgChild.Status != TreeNodeStatus.MovedSrc &&
-                    PathHelper.IsSameName(chgChild.Name, name))
-                    return chgChild;
-            }
-
-            return null;
+            return chgDir == null ? null : ChangesTreeOperations.GetLiveChild(chgDir, name);
         }
 
         static bool HasLocalChanges(Node dir)

@@ -293,7 +293,7 @@ namespace PlasticFs.Writable.WkTree
         /// A name may also be held by deleted or moved-from entries; only the item now there
         /// counts.
         /// </summary>
-        static TreeChangedNode GetLiveChild(TreeChangedNode node, string name)
+        internal static TreeChangedNode GetLiveChild(TreeChangedNode node, string name)
         {
             foreach (TreeChangedNode child in node.Children)
             {
