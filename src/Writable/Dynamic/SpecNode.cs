@@ -70,8 +70,7 @@ namespace PlasticFs.Writable.Dynamic
 
             Tree.Node node = GetNode(path, tree);
             return node != null && !node.IsDirectory() && node.ControlledInfo != null &&
-                api.GetPathRevSpec(path.Substring(
-                    path.LastIndexOf(Path.DirectorySeparatorChar) + 1).Replace('_', ':')) != null;
+                api.GetPathRevSpec(GetRevSpec(path)) != null;
         }
 
         static Tree.Node GetNode(string fileName, Tree.Node tree)
@@ -83,16 +82,19 @@ namespace PlasticFs.Writable.Dynamic
             return WalkTree.Find(tree, path);
         }
 
-        static RevisionInfo GetRevisionInfo(
-            string fileName, Tree.Node.Controlled controlled, PlasticAPI api)
+        static string GetRevSpec(string fileName)
         {
             // The spec is taken from the last path segment, with '_' turned into ':'. A file name
             // cannot contain ':', so for example "a.txt#cs_5" becomes "a.txt#cs:5".
-            string revSpec = fileName.Substring(
+            return fileName.Substring(
                 fileName.LastIndexOf(Path.DirectorySeparatorChar) + 1).Replace('_', ':');
+        }
 
+        static RevisionInfo GetRevisionInfo(
+            string fileName, Tree.Node.Controlled controlled, PlasticAPI api)
+        {
             Codice.Client.Common.PathUserRevSpec pathUserRevSpec =
-                api.GetPathRevSpec(revSpec);
+                api.GetPathRevSpec(GetRevSpec(fileName));
 
             if (pathUserRevSpec == null)
                 return null;
