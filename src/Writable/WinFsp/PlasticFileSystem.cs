@@ -140,8 +140,8 @@ namespace PlasticFs.Writable.WinFsp
         public override int Mounted(object host)
         {
             // A workspace lock left by an operation still running is honoured after a remount.
-            Node lockNode = FindNode(CombineWinFspPath.Combine(
-                ROOT_PATH, ClientConfig.Get().GetWkConfigDir()) + SEPARATOR + WORKSPACE_LOCK_FILE);
+            Node lockNode = FindNode(CombineWinFspPath.Combine(CombineWinFspPath.Combine(
+                ROOT_PATH, ClientConfig.Get().GetWkConfigDir()), WORKSPACE_LOCK_FILE));
 
             if (lockNode != null)
                 mWorkspaceLockPid = ReadWorkspaceLockPid(lockNode);
