@@ -358,8 +358,9 @@ namespace PlasticFs.Writable.Tree
             }
 
             /// <summary>
-            /// The checked-out revision keeps the id of the revision it comes from, so its original
-            /// content can still be fetched, and takes the checkout branch and owner.
+            /// The checked-out revision keeps the id of the revision it comes from and names it as
+            /// its parent, where the shared cache keeps a checked-out revision's original content;
+            /// it takes the checkout branch and owner.
             /// </summary>
             internal static Controlled Checkout(Controlled controlled, long branchId, SEID owner)
             {
@@ -369,7 +370,7 @@ namespace PlasticFs.Writable.Tree
                 {
                     Id = revInfo.Id,
                     ItemId = revInfo.ItemId,
-                    ParentId = revInfo.ParentId,
+                    ParentId = revInfo.Id,
                     BranchId = branchId,
                     Changeset = revInfo.Changeset,
                     RepId = revInfo.RepId,

@@ -148,7 +148,8 @@ namespace PlasticFs.Writable.WkTree
         }
 
         /// <summary>
-        /// The current layout keeps no checkout: the changes tree tells it.
+        /// The current layout keeps no checkout: the changes tree tells it, and the revision
+        /// becomes the checked-out one's parent, as Node.Controlled.Checkout makes it.
         /// </summary>
         static Node.Controlled WithCheckout(
             Node.Controlled controlled, string cmPath, TreeChangedNode changesTree)
@@ -162,6 +163,7 @@ namespace PlasticFs.Writable.WkTree
                 return controlled;
 
             controlled.RevInfo.CheckedOut = true;
+            controlled.RevInfo.ParentId = controlled.RevInfo.Id;
             return controlled;
         }
 
