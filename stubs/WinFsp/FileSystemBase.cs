@@ -11,17 +11,9 @@ namespace Fsp
     {
         // CreateOptions bits.
         public const UInt32 FILE_DIRECTORY_FILE = 0x00000001;
-        public const UInt32 FILE_NON_DIRECTORY_FILE = 0x00000040;
-        public const UInt32 FILE_DELETE_ON_CLOSE = 0x00001000;
-        public const UInt32 FILE_OPEN_REPARSE_POINT = 0x00200000;
 
         // Cleanup flags.
         public const UInt32 CleanupDelete = 0x01;
-        public const UInt32 CleanupSetAllocationSize = 0x02;
-        public const UInt32 CleanupSetArchiveBit = 0x10;
-        public const UInt32 CleanupSetLastAccessTime = 0x20;
-        public const UInt32 CleanupSetLastWriteTime = 0x40;
-        public const UInt32 CleanupSetChangeTime = 0x80;
 
         public virtual Int32 ExceptionHandler(Exception ex)
         {

@@ -29,11 +29,7 @@ namespace Fsp
         public Boolean PersistentAcls { get; set; }
         public Boolean ReparsePoints { get; set; }
         public Boolean ReparsePointsAccessCheck { get; set; }
-        public Boolean NamedStreams { get; set; }
         public Boolean PostCleanupWhenModifiedOnly { get; set; }
-        public Boolean PassQueryDirectoryPattern { get; set; }
-        public Boolean FlushAndPurgeOnCleanup { get; set; }
-        public String Prefix { get; set; }
         public String FileSystemName { get; set; }
 
         public Int32 Mount(

@@ -14,7 +14,5 @@ namespace Fsp.Interop
         public UInt64 LastWriteTime;
         public UInt64 ChangeTime;
         public UInt64 IndexNumber;
-        public UInt32 HardLinks;
-        public UInt32 EaSize;
     }
 }

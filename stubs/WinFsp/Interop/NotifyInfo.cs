@@ -16,15 +16,11 @@ namespace Fsp.Interop
     [Flags]
     public enum NotifyFilter : UInt32
     {
-        None = 0,
         FileName = 0x00000001,
         DirName = 0x00000002,
-        Attributes = 0x00000004,
         Size = 0x00000008,
         LastWrite = 0x00000010,
-        LastAccess = 0x00000020,
         CreationTime = 0x00000040,
-        Security = 0x00000100,
     }
 
     public struct NotifyInfo

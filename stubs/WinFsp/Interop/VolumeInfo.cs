@@ -15,12 +15,6 @@ namespace Fsp.Interop
                 Value.Substring(0, VolumeLabelSize) : Value;
         }
 
-        // What the OS shows as the volume's label.
-        public String GetVolumeLabel()
-        {
-            return mVolumeLabel;
-        }
-
         String mVolumeLabel;
 
         const int VolumeLabelSize = 32;

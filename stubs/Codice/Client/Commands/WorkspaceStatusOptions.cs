@@ -6,7 +6,6 @@ namespace Codice.Client.Commands
     [Flags]
     public enum WorkspaceStatusOptions : uint
     {
-        None = 0,
         Changed = 1,
         Checkedout = 2,
         Moved = 4,

@@ -17,8 +17,6 @@ namespace Codice.CM.Common.Matcher
             mOptions = bCaseInsensitive ? RegexOptions.IgnoreCase : RegexOptions.None;
         }
 
-        public bool IsEmpty { get { return mRules.Count == 0; } }
-
         public void AddRule(string rule)
         {
             string trimmed = rule.Trim().Replace('\\', '/');
