@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 
 using Fsp;
-using PlasticFs.Writable.SharedCache;
 using Xunit;
 
 namespace PlasticFs.Tests
@@ -20,21 +19,15 @@ namespace PlasticFs.Tests
         [Fact]
         public void EditsOfTheWorkspacesFileMountUnmountAndRemountAndOldStorageIsPurged()
         {
-            using (MountedWorkspace server = new MountedWorkspace())
+            using (ServerFolder server = new ServerFolder())
             {
                 server.WriteOnServer("game/1/a.txt", "a");
                 server.WriteOnServer("game/branches", "/main 1\n");
-                PlasticAPI api = new PlasticAPI(Path.Combine(server.Root, "client.conf"));
-                api.Init();
 
-                FileCache cache;
-                Assert.True(FileCache.TryBuild(
-                    Path.Combine(server.Root, "cache"), 1, 10, TimeSpan.FromHours(1),
-                    TimeSpan.FromHours(1), TimeSpan.FromHours(1), TimeSpan.FromHours(1),
-                    server.Notifications, out cache));
                 string storage = Path.Combine(server.Root, "storage");
-                RunDynamicWorkspaces run = new RunDynamicWorkspaces(cache, new BuildPlasticFsDrive(
-                    api, storage, TimeSpan.FromHours(1), 2, 1, 0, -1, TimeSpan.FromDays(1),
+                RunDynamicWorkspaces run = new RunDynamicWorkspaces(
+                    server.BuildSharedCache(), new BuildPlasticFsDrive(server.Api, storage,
+                    TimeSpan.FromHours(1), 2, 1, 0, -1, TimeSpan.FromDays(1),
                     null, null, 0, server.Notifications), null, null, false, server.Notifications);
 
                 Guid a = Guid.NewGuid(), b = Guid.NewGuid(), c = Guid.NewGuid(), old = Guid.NewGuid();
@@ -85,12 +78,12 @@ namespace PlasticFs.Tests
             }
         }
 
-        static string Wk(MountedWorkspace server, string name)
+        static string Wk(ServerFolder server, string name)
         {
             return Path.Combine(server.Root, "wk", name);
         }
 
-        static string Line(MountedWorkspace server, string name, Guid id, string typeAndSpec)
+        static string Line(ServerFolder server, string name, Guid id, string typeAndSpec)
         {
             return name + "|" + Wk(server, name) + "|" + id + "|" + typeAndSpec;
         }

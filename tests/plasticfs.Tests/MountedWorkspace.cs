@@ -15,25 +15,23 @@ using FspFileInfo = Fsp.Interop.FileInfo;
 
 namespace PlasticFs.Tests
 {
-    /// <summary>
-    /// A server folder made by hand, a workspace of it mounted the way the program mounts one
-    /// (RunDynamicWorkspaces in single workspace mode), and the calls the OS makes on it.
-    /// </summary>
-    sealed class MountedWorkspace : IDisposable
-    {
-        internal const uint READ = 0x80000000;
-        internal const uint READ_WRITE = 0xC0000000;
-        internal const uint DELETE = 0x00010000;
-        internal const uint READ_ATTRIBUTES = 0x00000080;
+    // client.conf is read into one process-wide setting: tests that read it run one at a time.
+    [CollectionDefinition("client.conf", DisableParallelization = true)]
+    public class ClientConfCollection { }
 
+    /// <summary>
+    /// A server folder made the way a person would (a repository folder, changeset folders of
+    /// plain files, and the small text files beside them), the client.conf naming it, and the
+    /// client API read from that client.conf.
+    /// </summary>
+    class ServerFolder : IDisposable
+    {
         internal readonly string Root = Path.Combine(
             Path.GetTempPath(), "plasticfs-fs-" + Guid.NewGuid());
         internal readonly Notifications Notifications = new Notifications();
         internal readonly PlasticAPI Api;
-        internal PlasticFileSystem Fs;
-        internal string MountPoint;
 
-        internal MountedWorkspace(string user = "alice")
+        internal ServerFolder(string user = "alice")
         {
             Directory.CreateDirectory(ServerPath(string.Empty));
             string conf = Path.Combine(Root, "client.conf");
@@ -57,13 +55,42 @@ namespace PlasticFs.Tests
             File.WriteAllText(path, content);
         }
 
-        internal void Mount(string treeSpec, Ml.GenerateMlBindings generateBindings = null,
-            Ml.TrainPredictionEngines trainEngines = null, int maxPredictedFiles = 0)
+        /// <summary>
+        /// The shared cache as the program builds it at start, under Root/cache.
+        /// </summary>
+        internal FileCache BuildSharedCache()
         {
             FileCache cache;
             Assert.True(FileCache.TryBuild(
                 Path.Combine(Root, "cache"), 1, 10, TimeSpan.FromHours(1), TimeSpan.FromHours(1),
                 TimeSpan.FromHours(1), TimeSpan.FromHours(1), Notifications, out cache));
+            return cache;
+        }
+
+        public virtual void Dispose()
+        {
+            Directory.Delete(Root, true);
+        }
+    }
+
+    /// <summary>
+    /// A workspace of a server folder mounted the way the program mounts one
+    /// (RunDynamicWorkspaces in single workspace mode), and the calls the OS makes on it.
+    /// </summary>
+    sealed class MountedWorkspace : ServerFolder
+    {
+        internal const uint READ = 0x80000000;
+        internal const uint READ_WRITE = 0xC0000000;
+        internal const uint DELETE = 0x00010000;
+        internal const uint READ_ATTRIBUTES = 0x00000080;
+
+        internal PlasticFileSystem Fs;
+        internal string MountPoint;
+
+        internal void Mount(string treeSpec, Ml.GenerateMlBindings generateBindings = null,
+            Ml.TrainPredictionEngines trainEngines = null, int maxPredictedFiles = 0)
+        {
+            FileCache cache = BuildSharedCache();
             CacheBasePath = cache.BasePath;
 
             BuildPlasticFsDrive buildDrive = new BuildPlasticFsDrive(
@@ -184,10 +211,45 @@ namespace PlasticFs.Tests
 
         internal void Delete(string path)
         {
+            Assert.Equal(0, TryDelete(path));
+        }
+
+        internal int TryDelete(string path)
+        {
             FileContext context = Open(path, DELETE);
-            Assert.Equal(0, Fs.CanDelete(context, context, P(path)));
-            Fs.Cleanup(context, context, P(path), FileSystemBase.CleanupDelete);
+            int result = Fs.CanDelete(context, context, P(path));
+            Fs.Cleanup(context, context, P(path), result == 0 ? FileSystemBase.CleanupDelete : 0);
             Fs.Close(context, context);
+            return result;
+        }
+
+        internal void Rename(string path, string newPath, bool replaceIfExists = false)
+        {
+            Assert.Equal(0, TryRename(path, newPath, replaceIfExists));
+        }
+
+        internal int TryRename(string path, string newPath, bool replaceIfExists = false)
+        {
+            FileContext context = Open(path, DELETE);
+            int result = Fs.Rename(context, context, P(path), P(newPath), replaceIfExists);
+            Close(context);
+            return result;
+        }
+
+        /// <summary>
+        /// The pending changes as plastic.wkstatus tells them, as "kinds path [from old path]".
+        /// </summary>
+        internal IEnumerable<string> Status()
+        {
+            List<string> result = new List<string>();
+            foreach (string line in ReadAll("/.plastic/plastic.wkstatus").Split(
+                new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] fields = line.TrimEnd('\r').Split('\t');
+                result.Add(fields[0] + " " + fields[2].Substring(MountPoint.Length) +
+                    (fields.Length > 3 ? " from " + fields[3].Substring(MountPoint.Length) : ""));
+            }
+            return result;
         }
 
         internal Dictionary<string, FspFileInfo> List(string path)
@@ -219,12 +281,12 @@ namespace PlasticFs.Tests
                 ln.WaitForExit();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             if (mWorkspaces != null && FileSystemHost.Find(MountPoint) != null)
                 mWorkspaces.Stop();
 
-            Directory.Delete(Root, true);
+            base.Dispose();
         }
 
         readonly Guid mWorkspaceId = Guid.NewGuid();
@@ -256,7 +318,7 @@ namespace PlasticFs.Tests
         void IShowNotification.ShowLockedItemNotification(WorkspaceInfo wkInfo, string cmPath, string lockHolder) { Add("locked", cmPath, lockHolder); }
         void IShowNotification.ShowOutOfSpaceNotification(WorkspaceInfo wkInfo, string cmPath) { Add("space", cmPath); }
         void IShowNotification.ShowWorkspaceLockedNotification(string wkName, LockingOperationType type) { Add("wklocked", wkName, type); }
-        void IShowNotification.ShowCacheCleanupTooBigNotification(ulong maxCacheSizeInBytes, ulong bytesToBeEvicted) { Add("cachebig"); }
-        void IShowNotification.ShowCacheCleanupLowDiskSpaceNotification(ulong freeDiskSpaceInBytes, ulong bytesToBeEvicted) { Add("lowdisk"); }
+        void IShowNotification.ShowCacheCleanupTooBigNotification(ulong maxCacheSizeInBytes, ulong bytesToBeEvicted) { Add("cachebig", maxCacheSizeInBytes, bytesToBeEvicted); }
+        void IShowNotification.ShowCacheCleanupLowDiskSpaceNotification(ulong freeDiskSpaceInBytes, ulong bytesToBeEvicted) { Add("lowdisk", freeDiskSpaceInBytes, bytesToBeEvicted); }
     }
 }

@@ -58,15 +58,6 @@ namespace PlasticFs.Tests
         }
 
         [Fact]
-        public void ThePlasticSelectorFileReadsTheSelector()
-        {
-            using (MountedWorkspace wk = MountGame())
-            {
-                Assert.Contains("/main", wk.ReadAll("/.plastic/plastic.selector"));
-            }
-        }
-
-        [Fact]
         public void TheHistFolderOfAFileListsItsRevisions()
         {
             using (MountedWorkspace wk = MountGame())

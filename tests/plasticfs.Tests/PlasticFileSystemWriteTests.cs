@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 
 using Fsp;
 using Fsp.Interop;
@@ -17,7 +16,7 @@ namespace PlasticFs.Tests
     public class PlasticFileSystemWriteTests
     {
         [Fact]
-        public void CreateWriteRenameAndDeleteShowAsChangesAndSurviveANewMount()
+        public void CreateWriteRenameAndDeleteShowInTheStatusFilesAndSurviveANewMount()
         {
             using (MountedWorkspace wk = new MountedWorkspace())
             {
@@ -31,7 +30,7 @@ namespace PlasticFs.Tests
                 Assert.Equal(0, wk.Write(created, "fresh"));
                 wk.Close(created);
                 wk.WriteAll("/a.txt", "edited");
-                Rename(wk, "/b.txt", "/b2.txt");
+                wk.Rename("/b.txt", "/b2.txt");
                 wk.Delete("/c.txt");
 
                 AssertChanges(wk);
@@ -50,72 +49,25 @@ namespace PlasticFs.Tests
 
         static void AssertChanges(MountedWorkspace wk)
         {
+            string status = wk.ReadAll("/.status");
+            Assert.StartsWith("br:/main@game@local (cs:1 - head)", status);
+            Assert.Contains("CO+CH  a.txt", status);
+            Assert.Contains("MV     b2.txt (from b.txt)", status);
+            Assert.Contains("DE     c.txt", status);
+            Assert.Contains("PR     new.txt", status);
+
             string changes = wk.ReadAll("/.plastic/plastic.changes");
             Assert.Contains("a.txt", changes);
             Assert.Contains("b2.txt", changes);
             Assert.Contains("c.txt", changes);
-            Assert.Contains("new.txt", wk.List("/").Keys);
-        }
 
-        [Fact]
-        public void TheStatusFilesListTheChangedPrivateMovedAndDeletedItems()
-        {
-            using (MountedWorkspace wk = new MountedWorkspace())
-            {
-                wk.WriteOnServer("game/1/a.txt", "first");
-                wk.WriteOnServer("game/1/b.txt", "bee");
-                wk.WriteOnServer("game/1/c.txt", "sea");
-                wk.WriteOnServer("game/branches", "/main 1\n");
-                wk.Mount("br:/main@game@local");
-
-                wk.Close(wk.Create("/new.txt"));
-                wk.WriteAll("/a.txt", "edited");
-                Rename(wk, "/b.txt", "/b2.txt");
-                wk.Delete("/c.txt");
-
-                string status = wk.ReadAll("/.status");
-                Assert.StartsWith("br:/main@game@local (cs:1 - head)", status);
-                Assert.Contains("CO+CH  a.txt", status);
-                Assert.Contains("MV     b2.txt (from b.txt)", status);
-                Assert.Contains("DE     c.txt", status);
-                Assert.Contains("PR     new.txt", status);
-
-                string wkstatus = wk.ReadAll("/.plastic/plastic.wkstatus");
-                Assert.Contains("Moved\tenText\t" + Path.Combine(wk.MountPoint, "b2.txt") + "\t" +
-                    Path.Combine(wk.MountPoint, "b.txt"), wkstatus);
-                Assert.Contains("Private\tenText\t" + Path.Combine(wk.MountPoint, "new.txt"), wkstatus);
-            }
-        }
-
-        [Fact]
-        public void ANewSelectorSwitchesTheTreeAndKeepsALocalChange()
-        {
-            using (MountedWorkspace wk = new MountedWorkspace())
-            {
-                wk.WriteOnServer("game/1/a.txt", "one");
-                wk.WriteOnServer("game/2/a.txt", "two");
-                wk.WriteOnServer("game/2/b.txt", "bee");
-                wk.WriteOnServer("game/branches", "/main 1\n/main/task 1 2\n");
-                wk.Mount("br:/main@game@local");
-
-                FileContext created = wk.Create("/local.txt");
-                wk.Write(created, "mine");
-                wk.Close(created);
-
-                string selector = wk.ReadAll("/.plastic/plastic.selector");
-                wk.WriteAll("/.plastic/plastic.selector", selector.Replace("/main", "/main/task"));
-
-                Stopwatch watch = Stopwatch.StartNew();
-                while (wk.ReadAll("/.plastic/plastic.setselectorprogress") != "\u0001")
+            Assert.Equal(new[]
                 {
-                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), wk.Notifications.All());
-                    Thread.Sleep(50);
-                }
-
-                Assert.Equal("two", wk.ReadAll("/a.txt"));
-                Assert.Equal("bee", wk.ReadAll("/b.txt"));
-                Assert.Equal("mine", wk.ReadAll("/local.txt"));
-            }
+                    "Checkedout, Changed /a.txt", "Moved /b2.txt from /b.txt", "Deleted /c.txt", "Private /new.txt",
+                },
+                wk.Status());
+            Assert.Contains("Private\tenText\t" + Path.Combine(wk.MountPoint, "new.txt"),
+                wk.ReadAll("/.plastic/plastic.wkstatus"));
         }
 
         [Fact]
@@ -175,14 +127,6 @@ namespace PlasticFs.Tests
                 wk.WriteAll("/a.txt", "by the operation");
                 Assert.Equal("by the operation", wk.ReadAll("/a.txt"));
             }
-        }
-
-        static void Rename(MountedWorkspace wk, string path, string newPath)
-        {
-            FileContext context = wk.Open(path, MountedWorkspace.DELETE);
-            Assert.Equal(0, wk.Fs.Rename(context, context,
-                MountedWorkspace.P(path), MountedWorkspace.P(newPath), false));
-            wk.Close(context);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -81,19 +82,25 @@ namespace PlasticFs.Tests
             {
                 RepositorySpec repSpec = RepositorySpec.BuildFromNameAndResolvedServer("game", "local");
                 RepId repId = RepositorySpecResolverProvider.Get().GetRepInfo(repSpec).Id;
-                PredictionModelTests.PutBindingsOnServer(wk.Root, repId,
+                // b is always read with a; c and d go together, never with a.
+                PutBindingsOnServer(wk.Root, repId,
                     ItemId(wk, "a.txt"), ItemId(wk, "b.txt"), ItemId(wk, "c.txt"), ItemId(wk, "d.txt"));
 
-                // Trained and saved earlier; the mount's own engines load it from disk.
+                // Trained from the server's bindings and saved earlier, as the program's timer does.
                 string modelsDir = Path.Combine(wk.Root, "models");
-                PredictionModelTests.TrainEngines(modelsDir, repSpec, repId).Dispose();
+                using (TrainPredictionEngines trained = new TrainPredictionEngines(
+                    modelsDir, TimeSpan.FromMilliseconds(100), TimeSpan.FromHours(1), TimeSpan.FromDays(1)))
+                {
+                    trained.AddRepository(repSpec, repId);
+                    WaitForEngine(trained, repSpec, repId);
+                }
 
+                // With the bindings gone, the mount's own engines have only the saved model to load.
+                Directory.Delete(wk.ServerPath("game/bindings"), true);
                 TrainPredictionEngines engines = new TrainPredictionEngines(
                     modelsDir, TimeSpan.Zero, TimeSpan.FromMilliseconds(500), TimeSpan.FromDays(1));
                 wk.Mount("br:/main@game@local", null, engines, 1);
-                FileIndex fileIndex;
-                FilePredictionEngine engine;
-                PredictionModelTests.WaitForEngine(engines, repSpec, repId, out fileIndex, out engine);
+                WaitForEngine(engines, repSpec, repId);
 
                 Assert.Equal("alpha", wk.ReadAll("/a.txt"));
 
@@ -104,6 +111,38 @@ namespace PlasticFs.Tests
                 // One predicted file at most, and c and d never go with a.
                 Assert.False(IsInSharedCache(wk, "charlie"));
                 Assert.False(IsInSharedCache(wk, "delta"));
+            }
+        }
+
+        /// <summary>
+        /// Uploads bindings of each item with its companion both ways: pairs of (item, companion).
+        /// </summary>
+        static void PutBindingsOnServer(string root, RepId repId, params uint[] pairs)
+        {
+            BindedItemsCollection bindings = BindedItemsCollection.BuildEmpty();
+            for (int i = 0; i < pairs.Length; i += 2)
+            {
+                bindings.Add(repId, "local", pairs[i], repId, "local", pairs[i + 1]);
+                bindings.Add(repId, "local", pairs[i + 1], repId, "local", pairs[i]);
+            }
+            string bindingsFile = Path.Combine(root, "access.bindings");
+            using (FileStream stream = File.Create(bindingsFile))
+            {
+                int written;
+                BindedItemsSerialization.SerializeToStream(stream, bindings, 4194304, 0, out written);
+            }
+            UploadBindings.FromFiles("local", repId, new List<string> { bindingsFile });
+        }
+
+        static void WaitForEngine(TrainPredictionEngines engines, RepositorySpec repSpec, RepId repId)
+        {
+            FileIndex fileIndex;
+            FilePredictionEngine engine;
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!engines.TryGetPredictionEngine(repSpec, repId, out fileIndex, out engine))
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60));
+                Thread.Sleep(50);
             }
         }
 

@@ -40,11 +40,11 @@ namespace PlasticFs.Tests
             cache.Dispose();
 
             cache = Open(rebuild: TimeSpan.FromHours(1), sizeLimitClean: TimeSpan.FromMilliseconds(50));
-            WaitUntil(() => mNotification.BytesToBeEvicted != 0);
+            WaitUntil(() => mNotifications.All() != "");
             cache.Dispose();
 
-            Assert.Equal(1UL << 30, mNotification.MaxCacheSizeInBytes);
-            Assert.Equal(4 * MB300 - (3UL << 28), mNotification.BytesToBeEvicted);
+            Assert.All(mNotifications.Shown, shown => Assert.Equal(
+                "cachebig: " + (1UL << 30) + " | " + (4 * MB300 - (3UL << 28)), shown));
             Assert.False(File.Exists(paths[1]));
             Assert.False(File.Exists(paths[2]));
             Assert.True(File.Exists(paths[3]));
@@ -96,7 +96,7 @@ namespace PlasticFs.Tests
                 sizeLimitClean ?? TimeSpan.FromHours(1),
                 TimeSpan.FromHours(1),
                 rebuild,
-                mNotification,
+                mNotifications,
                 out cache));
             return cache;
         }
@@ -110,7 +110,7 @@ namespace PlasticFs.Tests
                 mDownloader,
                 new FsRequestStats(10),
                 null,
-                mNotification);
+                mNotifications);
         }
 
         static RevisionInfo Revision(long id, ulong size)
@@ -153,31 +153,11 @@ namespace PlasticFs.Tests
             public void Stop() { }
         }
 
-        class Notification : IShowNotification
-        {
-            internal ulong MaxCacheSizeInBytes;
-            internal ulong BytesToBeEvicted;
-
-            public void ShowCacheCleanupTooBigNotification(ulong maxCacheSizeInBytes, ulong bytesToBeEvicted)
-            {
-                MaxCacheSizeInBytes = maxCacheSizeInBytes;
-                BytesToBeEvicted = bytesToBeEvicted;
-            }
-
-            public void ShowInfo(string title, string message) { }
-            public void ShowWarning(string title, string message) { }
-            public void ShowError(string title, string message) { }
-            public void ShowLockedItemNotification(WorkspaceInfo wkInfo, string cmPath, string lockHolder) { }
-            public void ShowOutOfSpaceNotification(WorkspaceInfo wkInfo, string cmPath) { }
-            public void ShowWorkspaceLockedNotification(string wkName, LockingOperationType type) { }
-            public void ShowCacheCleanupLowDiskSpaceNotification(ulong freeDiskSpaceInBytes, ulong bytesToBeEvicted) { }
-        }
-
         const string SERVER = "localhost:8087";
         const ulong MB300 = 300UL << 20;
 
         readonly string mPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly Downloader mDownloader = new Downloader();
-        readonly Notification mNotification = new Notification();
+        readonly Notifications mNotifications = new Notifications();
     }
 }
