@@ -1,5 +1,5 @@
 // Stand-in for the client library's settings locations: the user's config folder
-// (~/.plastic4 style, under the user's application data), where config files are looked up.
+// ("plasticfs" under the user's local application data), where config files are looked up.
 using System;
 using System.IO;
 
@@ -10,7 +10,7 @@ namespace Codice.Utils
         public static string GetFolder()
         {
             string folder = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "plastic4");
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "plasticfs");
             Directory.CreateDirectory(folder);
             return folder;
         }
