@@ -107,6 +107,8 @@ namespace PlasticFs.Tests
             Fs = (PlasticFileSystem)FileSystemHost.Find(MountPoint).FileSystem();
         }
 
+        internal RunDynamicWorkspaces Workspaces { get { return mWorkspaces; } }
+
         internal string CacheBasePath;
 
         internal void Unmount()
