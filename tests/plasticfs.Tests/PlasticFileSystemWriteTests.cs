@@ -71,7 +71,7 @@ namespace PlasticFs.Tests
         }
 
         [Fact]
-        public void ALockableFileIsLockedOnWriteAndOneLockedByAnotherUserIsRefused()
+        public void ALockableFileIsLockedOnWriteAndUnlockedOnDeleteAndOneLockedByAnotherUserIsRefused()
         {
             using (MountedWorkspace wk = new MountedWorkspace())
             {
@@ -90,6 +90,10 @@ namespace PlasticFs.Tests
                     wk.TryOpen("/art/map.psd", MountedWorkspace.READ_WRITE, out context));
                 Assert.Contains("locked: /art/map.psd | bob", wk.Notifications.All());
                 Assert.Equal("map", wk.ReadAll("/art/map.psd"));
+
+                // Deleting the checked-out file releases its lock.
+                wk.Delete("/art/hero.psd");
+                Assert.DoesNotContain("/art/hero.psd", File.ReadAllText(wk.ServerPath("game/locks")));
             }
         }
 

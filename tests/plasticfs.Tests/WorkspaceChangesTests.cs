@@ -80,6 +80,30 @@ namespace PlasticFs.Tests
         }
 
         [Fact]
+        public void TheSameSelectorWrittenAgainUpdatesToTheBranchsNewHead()
+        {
+            using (MountedWorkspace wk = new MountedWorkspace())
+            {
+                wk.WriteOnServer("game/1/a.txt", "first");
+                wk.WriteOnServer("game/branches", "/main 1\n");
+                wk.Mount("br:/main@game@local");
+                Assert.Equal("first", wk.ReadAll("/a.txt"));
+
+                wk.WriteOnServer("game/2/a.txt", "second");
+                wk.WriteOnServer("game/branches", "/main 1 2\n");
+                wk.WriteAll("/.plastic/plastic.selector", wk.ReadAll("/.plastic/plastic.selector"));
+
+                Stopwatch watch = Stopwatch.StartNew();
+                while (wk.ReadAll("/.plastic/plastic.setselectorprogress") != "\u0001")
+                {
+                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), wk.Notifications.All());
+                    Thread.Sleep(50);
+                }
+                Assert.Equal("second", wk.ReadAll("/a.txt"));
+            }
+        }
+
+        [Fact]
         public void EditorSavesBecomeEditsOfTheControlledItem()
         {
             using (MountedWorkspace wk = Mount())
