@@ -38,9 +38,11 @@ namespace PlasticFs.AlnoVex
 
         public static bool AbsolutePathToWinFspPath(string absPath, string pathRoot, out string winFspPath)
         {
-            // Case-insensitive prefix test. pathRoot must have no trailing separator: with
-            // "C:\root\" as root, "C:\root\foo" would yield "foo" instead of "\foo".
-            if (!absPath.StartsWith(pathRoot, StringComparison.CurrentCultureIgnoreCase))
+            // Case-insensitive prefix test, ending at a separator so "C:\rootx" is not below
+            // "C:\root". pathRoot must have no trailing separator: with "C:\root\" as root,
+            // "C:\root\foo" would be refused.
+            if (!absPath.StartsWith(pathRoot, StringComparison.CurrentCultureIgnoreCase) ||
+                (absPath.Length > pathRoot.Length && absPath[pathRoot.Length] != Path.DirectorySeparatorChar))
             {
                 winFspPath = string.Empty;
                 return false;

@@ -25,6 +25,11 @@ namespace PlasticFs.Tests
 
             Assert.False(PathUtil.AbsolutePathToWinFspPath(
                 PathUtil.NormalizePath("/elsewhere/a.txt"), root, out path));
+
+            // A sibling folder whose name begins with the root's is not below it.
+            Assert.False(PathUtil.AbsolutePathToWinFspPath(
+                PathUtil.NormalizePath(protocolRoot + "2/a.txt"), root, out path));
+            Assert.Equal(string.Empty, path);
         }
     }
 }
