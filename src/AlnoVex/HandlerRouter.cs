@@ -18,7 +18,7 @@ namespace PlasticFs.AlnoVex
         {
             // Dispatch looks handlers up by the name taken from the type URL, so this key must
             // match it. Registering the same type twice throws.
-            m_Handlers.Add(typeof(T).ToString(), handler);
+            m_Handlers.Add(new T().Descriptor.FullName, handler);
         }
 
         public void Dispatch(ServiceTransaction tx)

@@ -3,9 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 
 using Codice.Client.BaseCommands;
+using Google.Protobuf.WellKnownTypes;
+using PlasticFs.AlnoVex;
 using PlasticFs.AlnoVex.Logging;
 using PlasticFs.AlnoVex.Shared;
 using Virtualization.Services;
@@ -91,6 +94,29 @@ namespace PlasticFs.Tests
                 Assert.Equal(new[] { "int x;\n" }, Directory
                     .GetFiles(wk.CacheBasePath, "*", SearchOption.AllDirectories)
                     .Select(File.ReadAllText).Where(c => c == "int x;\n" || c == "first"));
+            }
+        }
+
+        [Fact]
+        public void HandlersAreFoundByTheProtobufNameOfTheFirstMessage()
+        {
+            // Empty's protobuf name, google.protobuf.Empty, differs from its class name.
+            bool routed = false;
+            HandlerRouter router = new HandlerRouter();
+            router.AddHandler<Empty>(sTx => routed = true);
+            router.Dispatch(new ServiceTransaction { FirstMessage = Any.Pack(new Empty()) });
+            Assert.True(routed);
+
+            TransactionHandler handler = new TransactionHandler();
+            handler.AddHandler<Empty>((tx, token) => Task.CompletedTask);
+            using (CancellationTokenSource stop = new CancellationTokenSource())
+            using (TransactionServer server = new TransactionServer(
+                new Lines(), HandshakeCodes.kVirtualHandshakeName, handler.IncomingTransactions))
+            {
+                handler.BeginExecute(stop.Token);
+                using (VirtualClient client = VirtualTx.CreateConnection(server.Port))
+                    Assert.True(Within(client.SendMessageLogOutputAsync(new Empty(), null, default)));
+                stop.Cancel();
             }
         }
 

@@ -24,8 +24,8 @@ namespace PlasticFs.AlnoVex.Shared
         {
             try
             {
-                // Handlers are registered under typeof(T).ToString(), which for generated protobuf
-                // classes is expected to match the protobuf full name taken from the type URL.
+                // Handlers are registered under the protobuf full name of T, the name the type URL
+                // carries.
                 var typeName = Any.GetTypeName(txRequest.FirstMessage.TypeUrl);
 
                 if (!m_Handlers.TryGetValue(typeName, out var handlerDelegate))
@@ -99,7 +99,7 @@ namespace PlasticFs.AlnoVex.Shared
         /// </summary>
         public void AddHandler<T>(HandlerDelegate handler, bool isBackgroundTask = false) where T : Google.Protobuf.IMessage, new()
         {
-            m_Handlers.Add(typeof(T).ToString(), handler);
+            m_Handlers.Add(new T().Descriptor.FullName, handler);
         }
     }
 }
