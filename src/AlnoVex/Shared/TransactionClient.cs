@@ -559,10 +559,13 @@ namespace PlasticFs.AlnoVex.Shared
         }
         
         /// <summary>
-        /// Awaiting WhenAny does not rethrow a control loop fault.
+        /// A call after Dispose or a second call does nothing. Awaiting WhenAny does not rethrow a
+        /// control loop fault.
         /// </summary>
         public async Task DisposeAsync()
         {
+            if (m_ControlTask == null)
+                return;
             EnqueueCommand(new ExitCommand());
             m_SessionCT.Cancel();
             await Task.WhenAny(m_ControlTask);
