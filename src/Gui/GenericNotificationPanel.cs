@@ -27,9 +27,8 @@ namespace PlasticFs.Gui
             SuspendLayout();
             try
             {
-                // Title and message go into the RTF template raw, so backslashes and newlines are
-                // escaped first. Other RTF control characters such as braces are not escaped. A
-                // null Title or Message throws here.
+                // Title and message go into the RTF template raw, so backslashes, braces and
+                // newlines are escaped first. A null Title or Message throws here.
                 mErrorMessageTextBox.Rtf = string.Format(
                     MESSAGE_FORMAT,
                     EscapeCharacters(mInfo.Title),
@@ -224,13 +223,15 @@ namespace PlasticFs.Gui
         }
 
         /// <summary>
-        /// Escapes backslashes before turning newlines into \line. Doing it in the other order
-        /// would double the backslash of each inserted \line. For example, "a\b" followed by a
-        /// newline and "c" becomes a\\b\line c.
+        /// Escapes backslashes before braces and before turning newlines into \line. Doing it in
+        /// the other order would double the backslash of each inserted \{, \} or \line. For
+        /// example, "a\b{" followed by a newline and "c" becomes a\\b\{\line c.
         /// </summary>
         static string EscapeCharacters(string text)
         {
             return text.Replace("\\", "\\\\")
+                .Replace("{", "\\{")
+                .Replace("}", "\\}")
                 .Replace("\n", "\\line ");
         }
 
@@ -241,10 +242,10 @@ namespace PlasticFs.Gui
 
         /// <summary>
         /// Doubled braces survive string.Format as single braces. {0} is shown bold at size 24
-        /// half-points and {1} at size 20. Because of the format braces, a literal brace in the
-        /// text would break the RTF rather than the format.
+        /// half-points and {1} at size 20. The space after each control word ends it, so text
+        /// that starts with a digit is not read as part of the size.
         /// </summary>
-        const string MESSAGE_FORMAT = "{{\\rtf1\\ansi \\b\\fs24 {0}\\b0 \\line\\fs20{1}}}";
+        const string MESSAGE_FORMAT = "{{\\rtf1\\ansi \\b\\fs24 {0}\\b0 \\line\\fs20 {1}}}";
 
         /// <summary>
         /// Sizes in logical pixels, before Dpi.Adjust. TITLE_HEIGHT is not used in this panel.

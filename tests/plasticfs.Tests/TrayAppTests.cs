@@ -36,5 +36,17 @@ namespace PlasticFs.Tests
                 menu.Items[1].PerformClick();
             }
         }
+
+        [Fact]
+        public void ANotificationShowsBracesAndLeadingDigitsOfItsText()
+        {
+            GenericNotificationPanel panel = new GenericNotificationPanel();
+            panel.SetNotificationInfo(new GenericNotificationPanel.Info(
+                GenericNotificationPanel.Info.Icon.Error, "Bad value {x}", "3 files failed: expected '}'"));
+
+            RichTextBox text = (RichTextBox)typeof(GenericNotificationPanel).GetField(
+                "mErrorMessageTextBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel);
+            Assert.Equal("Bad value {x}\n3 files failed: expected '}'", text.Text);
+        }
     }
 }
