@@ -3,8 +3,8 @@ using System.Windows.Forms;
 namespace PlasticFs.Gui {
     /// <summary>
     /// Static helpers that show modal message boxes captioned with the application name; every box
-    /// uses the service-notification option, so it appears on the active desktop even when no user
-    /// window owns it.
+    /// without an owner uses the service-notification option, so it appears on the active desktop
+    /// even when no user window owns it.
     /// </summary>
     internal static class ErrorForm
     {
@@ -42,7 +42,7 @@ namespace PlasticFs.Gui {
 
         /// <summary>
         /// With ServiceNotification, MessageBox.Show throws ArgumentException when an owner is
-        /// passed, so this overload fails as written.
+        /// passed, so this overload leaves it out and the box belongs to the owner.
         /// </summary>
         public static void ShowError(IWin32Window owner, string errorMsg)
         {
@@ -52,8 +52,7 @@ namespace PlasticFs.Gui {
                 APPLICATION_NAME,
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Error,
-                MessageBoxDefaultButton.Button1,
-                MessageBoxOptions.ServiceNotification);
+                MessageBoxDefaultButton.Button1);
         }
 
         /// <summary>
