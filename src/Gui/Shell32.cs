@@ -306,11 +306,16 @@ namespace PlasticFs.Gui
                     iconId == SHSTOCKICONID.SIID_WARNING ? SystemIcons.Warning :
                     SystemIcons.Information;
             }
-            // Icon.FromHandle does not take ownership of the handle, so disposing the Icon does
-            // not free it. Requesting only SHGSI_ICON gives the large icon, because the large-icon
-            // flag is zero.
-            return Icon.FromHandle(iconInfo.hIcon);
+            // Icon.FromHandle does not take ownership of the handle, so the returned Icon is a copy
+            // that owns its own handle, and the shell's handle is destroyed here. Requesting only
+            // SHGSI_ICON gives the large icon, because the large-icon flag is zero.
+            Icon result = (Icon)Icon.FromHandle(iconInfo.hIcon).Clone();
+            DestroyIcon(iconInfo.hIcon);
+            return result;
         }
+
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
         #endregion
     }
 }
