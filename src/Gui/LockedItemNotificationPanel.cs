@@ -107,9 +107,11 @@ namespace PlasticFs.Gui
 
                     try
                     {
-                        // Any failure while assigning the downloaded image is swallowed, and the
-                        // glyph stays.
-                        mNotificationIconPictureBox.Image = SafeLoadOwnerImageAndDeleteIfInvalid(ownerGravatarFilePath);
+                        // Any failure while loading or assigning the downloaded image is
+                        // swallowed, and the glyph stays.
+                        Image downloadedImg = SafeLoadOwnerImageAndDeleteIfInvalid(ownerGravatarFilePath);
+                        if (downloadedImg != null)
+                            mNotificationIconPictureBox.Image = downloadedImg;
                     }
                     catch
                     {
