@@ -30,8 +30,12 @@ namespace PlasticFs.Gui
 
             protected override void OnTextChanged(EventArgs e)
             {
-                SizeF size = CreateGraphics().MeasureString(Text, Font, Width, new StringFormat());
-                Height = (int)size.Height;
+                using (Graphics graphics = CreateGraphics())
+                using (StringFormat format = new StringFormat())
+                {
+                    SizeF size = graphics.MeasureString(Text, Font, Width, format);
+                    Height = (int)size.Height;
+                }
                 base.OnTextChanged(e);
             }
 
@@ -153,10 +157,10 @@ namespace PlasticFs.Gui
 
         internal static void SetPictureBoxImageFromIcon(PictureBox pictureBox, Icon icon)
         {
-            Image image = icon.ToBitmap();
-            image = Dpi.GetImageStretchedDpi(image);
-
-            pictureBox.Image = image;
+            using (Image image = icon.ToBitmap())
+            {
+                pictureBox.Image = Dpi.GetImageStretchedDpi(image);
+            }
         }
 
         internal static PictureBox BuildPictureBoxFromIcon(Icon icon, DockStyle dock, PictureBoxSizeMode sizeMode)
