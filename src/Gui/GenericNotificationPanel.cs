@@ -225,14 +225,23 @@ namespace PlasticFs.Gui
         /// <summary>
         /// Escapes backslashes before braces and before turning newlines into \line. Doing it in
         /// the other order would double the backslash of each inserted \{, \} or \line. For
-        /// example, "a\b{" followed by a newline and "c" becomes a\\b\{\line c.
+        /// example, "a\b{" followed by a newline and "c" becomes a\\b\{\line c. A character past
+        /// ASCII is written as \u and its signed 16-bit code, as the RTF is read as 8-bit text.
         /// </summary>
         static string EscapeCharacters(string text)
         {
-            return text.Replace("\\", "\\\\")
+            StringBuilder result = new StringBuilder();
+            foreach (char c in text.Replace("\\", "\\\\")
                 .Replace("{", "\\{")
                 .Replace("}", "\\}")
-                .Replace("\n", "\\line ");
+                .Replace("\n", "\\line "))
+            {
+                if (c > 127)
+                    result.Append("\\u").Append((short)c).Append('?');
+                else
+                    result.Append(c);
+            }
+            return result.ToString();
         }
 
         PictureBox mIcon;

@@ -38,15 +38,15 @@ namespace PlasticFs.Tests
         }
 
         [Fact]
-        public void ANotificationShowsBracesAndLeadingDigitsOfItsText()
+        public void ANotificationShowsBracesLeadingDigitsAndAccentedLettersOfItsText()
         {
             GenericNotificationPanel panel = new GenericNotificationPanel();
             panel.SetNotificationInfo(new GenericNotificationPanel.Info(
-                GenericNotificationPanel.Info.Icon.Error, "Bad value {x}", "3 files failed: expected '}'"));
+                GenericNotificationPanel.Info.Icon.Error, "Bad value {x}", "3 files failed: expected '}' in caf\u00e9.txt"));
 
             RichTextBox text = (RichTextBox)typeof(GenericNotificationPanel).GetField(
                 "mErrorMessageTextBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel);
-            Assert.Equal("Bad value {x}\n3 files failed: expected '}'", text.Text);
+            Assert.Equal("Bad value {x}\n3 files failed: expected '}' in caf\u00e9.txt", text.Text);
         }
     }
 }
