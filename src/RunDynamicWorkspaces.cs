@@ -164,7 +164,7 @@ namespace PlasticFs
         /// <summary>
         /// With no reload thread (single workspace mode, or auto mode never started), this shuts
         /// everything down directly. Otherwise the thread stops the drives and the ML bindings on
-        /// its way out.
+        /// its way out, or this does once the join returns if the thread's loop crashed.
         /// </summary>
         internal void Stop()
         {
@@ -193,9 +193,17 @@ namespace PlasticFs
                 Monitor.Pulse(mSyncLock);
             }
 
-            // The shared cache is disposed only after the join, so no drive still running on the
-            // thread can touch it.
+            // The shared cache is disposed only after the join and after every drive is stopped,
+            // so no drive still running can touch it.
             mThread.Join();
+
+            if (mbLoopCrashed)
+            {
+                StopDrives();
+                StopGenerateMlBindings();
+            }
+
+            StopTrainPredictionEngines();
             mSharedCache.Dispose();
 
             mLog.InfoFormat("RunDynamicWorkspaces thread stopped!");
@@ -203,7 +211,7 @@ namespace PlasticFs
 
         /// <summary>
         /// Polls the workspaces file every mWaitTime. Stop() pulses the lock to cut a wait short.
-        /// Any exception ends the loop for good and leaves the current drives running.
+        /// Any exception ends the loop for good and leaves the current drives running until Stop.
         /// </summary>
         void ReloadLoop()
         {
@@ -237,6 +245,7 @@ namespace PlasticFs
             }
             catch (Exception ex)
             {
+                mbLoopCrashed = true;
                 mLog.ErrorFormat("RunDynamicWorkspaces thread loop crashed: {0}", ex.Message);
                 mShowNotification.ShowError(
                     Localization.Get().GetString(Localization.Name.RunDynamicWorkspacesThreadLoopCrashedErrorTitle),
@@ -612,6 +621,7 @@ namespace PlasticFs
         }
 
         volatile bool mbStopped;
+        volatile bool mbLoopCrashed;
         List<PlasticFs> mDrives;
 
         PlasticWorkspacesFile mWorkspacesFile;

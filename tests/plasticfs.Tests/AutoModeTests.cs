@@ -78,6 +78,42 @@ namespace PlasticFs.Tests
             }
         }
 
+        [Fact]
+        public void StopUnmountsTheDrivesAfterTheReloadLoopCrashed()
+        {
+            using (ServerFolder server = new ServerFolder())
+            {
+                server.WriteOnServer("game/1/a.txt", "a");
+                server.WriteOnServer("game/branches", "/main 1\n");
+
+                RunDynamicWorkspaces run = new RunDynamicWorkspaces(
+                    server.BuildSharedCache(), new BuildPlasticFsDrive(server.Api,
+                    Path.Combine(server.Root, "storage"), TimeSpan.FromHours(1), 2, 1, 0, -1,
+                    TimeSpan.FromDays(1), null, null, 0, server.Notifications), null, null, false,
+                    server.Notifications);
+
+                string wks = Path.Combine(server.Root, "plastic.workspaces");
+                string line = Line(server, "a", Guid.NewGuid(), "dynamic|br:/main@game@local");
+                WriteWorkspaces(wks, 1, line);
+
+                // The deleted workspaces file can't be written, so the first reload crashes.
+                run.StartForAutoMode(wks, Path.Combine(server.Root, "gone", "deleted.conf"),
+                    TimeSpan.FromMilliseconds(20), server.Notifications);
+                WriteWorkspaces(wks, 2, line);
+
+                Stopwatch watch = Stopwatch.StartNew();
+                while (!server.Notifications.All().Contains("thread loop crashed"))
+                {
+                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
+                    Thread.Sleep(20);
+                }
+
+                Assert.Equal(new[] { Wk(server, "a") }, Mounted(run));
+                run.Stop();
+                Assert.Empty(Mounted(run));
+            }
+        }
+
         static string Wk(ServerFolder server, string name)
         {
             return Path.Combine(server.Root, "wk", name);
