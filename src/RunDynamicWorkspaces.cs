@@ -357,6 +357,9 @@ namespace PlasticFs
                     deletedWorkspaces.RemoveAt(i--);
             }
 
+            // Set before the write, so Stop still stops the drives started above if it throws.
+            mDrives = newDrives;
+
             // The list is written back even when unchanged. An exception here propagates and ends
             // the reload loop.
             mDeletedWorkspacesFile.Write(deletedWorkspaces);

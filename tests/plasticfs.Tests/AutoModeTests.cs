@@ -93,13 +93,15 @@ namespace PlasticFs.Tests
                     server.Notifications);
 
                 string wks = Path.Combine(server.Root, "plastic.workspaces");
-                string line = Line(server, "a", Guid.NewGuid(), "dynamic|br:/main@game@local");
-                WriteWorkspaces(wks, 1, line);
+                WriteWorkspaces(wks, 1);
 
-                // The deleted workspaces file can't be written, so the first reload crashes.
+                // The deleted workspaces file can't be written, so the reload that starts a and b
+                // crashes.
                 run.StartForAutoMode(wks, Path.Combine(server.Root, "gone", "deleted.conf"),
                     TimeSpan.FromMilliseconds(20), server.Notifications);
-                WriteWorkspaces(wks, 2, line);
+                WriteWorkspaces(wks, 2,
+                    Line(server, "a", Guid.NewGuid(), "dynamic|br:/main@game@local"),
+                    Line(server, "b", Guid.NewGuid(), "dynamic|br:/main@game@local"));
 
                 Stopwatch watch = Stopwatch.StartNew();
                 while (!server.Notifications.All().Contains("thread loop crashed"))
@@ -108,9 +110,10 @@ namespace PlasticFs.Tests
                     Thread.Sleep(20);
                 }
 
-                Assert.Equal(new[] { Wk(server, "a") }, Mounted(run));
+                Assert.Equal(new[] { Wk(server, "a"), Wk(server, "b") }, Mounted(run));
                 run.Stop();
-                Assert.Empty(Mounted(run));
+                Assert.Null(FileSystemHost.Find(Wk(server, "a")));
+                Assert.Null(FileSystemHost.Find(Wk(server, "b")));
             }
         }
 
