@@ -187,23 +187,19 @@ namespace PlasticFs
 
             // The vfs nodes are added on reload only when absent, so a tree saved without them
             // gains them without duplicating existing ones.
-            if (plasticVfsStatusNode == null &&
-                !isProjectedFileSystem)
+            if (plasticVfsStatusNode == null)
                 plasticVfsStatusNode = DotPlastic.AddPlasticVfsStatus(
                     dotPlasticNode, DateTime.Now);
 
-            if (plasticVfsFilesStatusNode == null &&
-                !isProjectedFileSystem)
+            if (plasticVfsFilesStatusNode == null)
                 plasticVfsFilesStatusNode = DotPlastic.AddPlasticVfsFilesStatus(
                     dotPlasticNode, DateTime.Now);
 
-            if (plasticVfsRequestStatsNode == null &&
-                !isProjectedFileSystem)
+            if (plasticVfsRequestStatsNode == null)
                 plasticVfsRequestStatsNode = DotPlastic.AddPlasticVfsRequestStats(
                     dotPlasticNode, DateTime.Now);
 
-            if (plasticVfsDownloadFilesNode == null &&
-                !isProjectedFileSystem)
+            if (plasticVfsDownloadFilesNode == null)
                 plasticVfsDownloadFilesNode = DotPlastic.AddPlasticVfsDownloadFiles(
                     dotPlasticNode, DateTime.Now);
 
