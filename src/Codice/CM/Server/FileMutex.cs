@@ -35,7 +35,13 @@ namespace Codice.CM.Server
 
             mStream = BuildStream(mLockFilePath);
 
-            return TryLock(mStream, timeoutMilliseconds);
+            if (TryLock(mStream, timeoutMilliseconds))
+                return true;
+
+            // Not acquired: the stream is closed so a later call can try again.
+            mStream.Close();
+            mStream = null;
+            return false;
         }
 
         public void Release()
