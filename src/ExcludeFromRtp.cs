@@ -277,13 +277,14 @@ namespace PlasticFs
                 srcPath, dstPath);
 
             // The new path is added before the old one is removed, so a failure in between never
-            // leaves both paths scanned.
+            // leaves both paths scanned. A failed add stops the command before the remove and
+            // ends it with a nonzero exit code.
             bool result = RunPrivilegedProcess(
                 POWERSHELL,
                 string.Format(POWERSHELL_ARGS_FORMAT,
                     string.Format(EXCLUSION_PATH_FORMAT, ADD_RULE_CMD,
                         EscapeForPowerShell(dstPath)) +
-                        ";" +
+                        " -ErrorAction Stop;" +
                         string.Format(EXCLUSION_PATH_FORMAT, REMOVE_RULE_CMD,
                             EscapeForPowerShell(srcPath))),
                 out errorMsg);
