@@ -346,6 +346,10 @@ namespace PlasticFs
                 mLog.DebugFormat("StackTrace:{0}{1}", Environment.NewLine, ex.StackTrace);
                 return false;
             }
+            finally
+            {
+                process.Dispose();
+            }
         }
 
         /// <summary>
@@ -359,17 +363,21 @@ namespace PlasticFs
                 string scope = string.Format(@"\\{0}\root\SecurityCenter2", Environment.MachineName);
                 ManagementScope wmiScope = new ManagementScope(scope);
                 ObjectQuery query = new ObjectQuery("SELECT * FROM AntivirusProduct");
-                ManagementObjectSearcher results = new ManagementObjectSearcher(wmiScope, query);
-
-                ManagementObjectCollection products = results.Get();
-                foreach (ManagementObject product in products.Cast<ManagementObject>())
+                using (ManagementObjectSearcher results = new ManagementObjectSearcher(wmiScope, query))
+                using (ManagementObjectCollection products = results.Get())
                 {
-                    UInt32 productState = (UInt32)product.GetPropertyValue("productState");
-                    // The mask keeps bits 12-15 of productState, and the value 0x1000 in those
-                    // bits is the enabled state used in both checks; for example, 0x61100 is
-                    // enabled and 0x60100 is not.
-                    if ((0x1000 == (0xF000 & productState)))
-                        return true;
+                    foreach (ManagementObject product in products.Cast<ManagementObject>())
+                    {
+                        using (product)
+                        {
+                            UInt32 productState = (UInt32)product.GetPropertyValue("productState");
+                            // The mask keeps bits 12-15 of productState, and the value 0x1000 in
+                            // those bits is the enabled state used in both checks; for example,
+                            // 0x61100 is enabled and 0x60100 is not.
+                            if ((0x1000 == (0xF000 & productState)))
+                                return true;
+                        }
+                    }
                 }
             }
             catch (Exception ex)
@@ -393,17 +401,21 @@ namespace PlasticFs
                 string scope = string.Format(@"\\{0}\root\SecurityCenter2", Environment.MachineName);
                 ManagementScope wmiScope = new ManagementScope(scope);
                 ObjectQuery query = new ObjectQuery("SELECT * FROM AntivirusProduct");
-                ManagementObjectSearcher results = new ManagementObjectSearcher(wmiScope, query);
-                ManagementObjectCollection products = results.Get();
-
-                foreach (ManagementObject product in products.Cast<ManagementObject>())
+                using (ManagementObjectSearcher results = new ManagementObjectSearcher(wmiScope, query))
+                using (ManagementObjectCollection products = results.Get())
                 {
-                    string displayName = (string)product.GetPropertyValue("displayName");
-                    if ("Windows Defender" != displayName)
-                        continue;
+                    foreach (ManagementObject product in products.Cast<ManagementObject>())
+                    {
+                        using (product)
+                        {
+                            string displayName = (string)product.GetPropertyValue("displayName");
+                            if ("Windows Defender" != displayName)
+                                continue;
 
-                    UInt32 productState = (UInt32)product.GetPropertyValue("productState");
-                    return (0x1000 == (0xF000 & productState));
+                            UInt32 productState = (UInt32)product.GetPropertyValue("productState");
+                            return (0x1000 == (0xF000 & productState));
+                        }
+                    }
                 }
             }
             catch (Exception ex)
