@@ -30,19 +30,21 @@ namespace PlasticFs
 
             try
             {
-                Process process = BuildRegistryAddProcess();
-                mLog.DebugFormat("Launching [{0}] with arguments [{1}] (verb: '{2}')",
-                    process.StartInfo.FileName, process.StartInfo.Arguments, process.StartInfo.Verb);
+                using (Process process = BuildRegistryAddProcess())
+                {
+                    mLog.DebugFormat("Launching [{0}] with arguments [{1}] (verb: '{2}')",
+                        process.StartInfo.FileName, process.StartInfo.Arguments, process.StartInfo.Verb);
 
-                process.Start();
-                mLog.Debug("Install process launched. Waiting for exit...");
+                    process.Start();
+                    mLog.Debug("Install process launched. Waiting for exit...");
 
-                // Declining the elevation prompt throws from Start and is reported as false. The
-                // result is re-read from the registry rather than taken from the exit code.
-                process.WaitForExit();
-                mLog.Debug("Install process exited.");
+                    // Declining the elevation prompt throws from Start and is reported as false.
+                    // The result is re-read from the registry rather than taken from the exit code.
+                    process.WaitForExit();
+                    mLog.Debug("Install process exited.");
 
-                return IsEnabled();
+                    return IsEnabled();
+                }
             }
             catch (Exception ex)
             {
