@@ -131,8 +131,10 @@ namespace PlasticFs
             lock (mLock)
             {
                 // Wait releases the lock while blocked and returns on Pulse or when the interval
-                // runs out.
-                Monitor.Wait(mLock, interval);
+                // runs out. The flag is checked under the lock first, so a Stop that came while a
+                // ping was being sent is not missed.
+                if (!mIsFinished)
+                    Monitor.Wait(mLock, interval);
             }
         }
 
