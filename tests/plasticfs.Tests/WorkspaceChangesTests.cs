@@ -80,16 +80,18 @@ namespace PlasticFs.Tests
         }
 
         [Fact]
-        public void TheSameSelectorWrittenAgainUpdatesToTheBranchsNewHead()
+        public void TheSameSelectorWrittenAgainUpdatesToTheBranchsNewHeadAndTellsNameWatchers()
         {
             using (MountedWorkspace wk = new MountedWorkspace())
             {
                 wk.WriteOnServer("game/1/a.txt", "first");
+                wk.WriteOnServer("game/1/b.txt", "bee");
                 wk.WriteOnServer("game/branches", "/main 1\n");
                 wk.Mount("br:/main@game@local");
                 Assert.Equal("first", wk.ReadAll("/a.txt"));
 
                 wk.WriteOnServer("game/2/a.txt", "second");
+                wk.WriteOnServer("game/2/c.txt", "sea");
                 wk.WriteOnServer("game/branches", "/main 1 2\n");
                 wk.WriteAll("/.plastic/plastic.selector", wk.ReadAll("/.plastic/plastic.selector"));
 
@@ -100,6 +102,13 @@ namespace PlasticFs.Tests
                     Thread.Sleep(50);
                 }
                 Assert.Equal("second", wk.ReadAll("/a.txt"));
+
+                // Watchers of names are told of the file added and the one removed.
+                NotifyInfo[] notifications = FileSystemHost.Find(wk.MountPoint).TakeNotifications();
+                Assert.Contains(notifications, n => n.FileName == MountedWorkspace.P("/c.txt") &&
+                    n.Action == NotifyAction.Added && n.Filter.HasFlag(NotifyFilter.FileName));
+                Assert.Contains(notifications, n => n.FileName == MountedWorkspace.P("/b.txt") &&
+                    n.Action == NotifyAction.Removed && n.Filter.HasFlag(NotifyFilter.FileName));
             }
         }
 

@@ -26,8 +26,8 @@ namespace PlasticFs.Writable.WinFsp
                 if (mHost == null)
                     return;
 
-                // Each early return after a failed step skips the steps that follow, including
-                // NotifyEnd.
+                // A failed begin skips the steps that follow; once it succeeded, NotifyEnd runs
+                // even when the notify step fails or throws.
                 int result = mHost.NotifyBegin(uint.MaxValue);
 
                 if (result != NtStatus.STATUS_SUCCESS)
@@ -38,23 +38,26 @@ namespace PlasticFs.Writable.WinFsp
                     return;
                 }
 
-                // Entries are converted in input order, so a rename keeps its old name entry
-                // before its new name entry.
-                NotifyInfo[] notifyEntries = data
-                    .Select(entry => TransformNotifyData(entry))
-                    .ToArray();
-
-                result = mHost.Notify(notifyEntries);
-
-                if (result != NtStatus.STATUS_SUCCESS)
+                try
                 {
-                    mLog.WarnFormat(
-                        "FileSystemHost.Notify() returned {0}", result);
+                    // Entries are converted in input order, so a rename keeps its old name entry
+                    // before its new name entry.
+                    NotifyInfo[] notifyEntries = data
+                        .Select(entry => TransformNotifyData(entry))
+                        .ToArray();
 
-                    return;
+                    result = mHost.Notify(notifyEntries);
+
+                    if (result != NtStatus.STATUS_SUCCESS)
+                    {
+                        mLog.WarnFormat(
+                            "FileSystemHost.Notify() returned {0}", result);
+                    }
                 }
-
-                result = mHost.NotifyEnd();
+                finally
+                {
+                    result = mHost.NotifyEnd();
+                }
 
                 if (result == NtStatus.STATUS_SUCCESS)
                     return;
@@ -86,7 +89,8 @@ namespace PlasticFs.Writable.WinFsp
                     {
                         FileName = path,
                         Action = NotifyAction.Added,
-                        Filter = NotifyFilter.CreationTime
+                        Filter = NotifyFilter.FileName |
+                        NotifyFilter.DirName
                     };
 
                 case NotifyType.Changed:
@@ -104,8 +108,8 @@ namespace PlasticFs.Writable.WinFsp
                     {
                         FileName = path,
                         Action = NotifyAction.Removed,
-                        Filter = NotifyFilter.Size |
-                        NotifyFilter.LastWrite
+                        Filter = NotifyFilter.FileName |
+                        NotifyFilter.DirName
                     };
 
                 case NotifyType.RenamedOldPath:
