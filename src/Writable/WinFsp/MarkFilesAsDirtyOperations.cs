@@ -18,7 +18,7 @@ namespace PlasticFs.Writable.WinFsp
         void IMarkFilesAsDirtyOperations.MarkAsCreatedPath(
             string relativePath, Node node)
         {
-            lock (mNotifyData)
+            lock (mLock)
             {
                 mNotifyData.Add(new NotifyData(
                     relativePath, NotifyType.Created));
@@ -27,7 +27,7 @@ namespace PlasticFs.Writable.WinFsp
 
         void IMarkFilesAsDirtyOperations.MarkAsDeletedPath(string relativePath)
         {
-            lock (mNotifyData)
+            lock (mLock)
             {
                 mNotifyData.Add(new NotifyData(
                     relativePath, NotifyType.Deleted));
@@ -37,7 +37,7 @@ namespace PlasticFs.Writable.WinFsp
         void IMarkFilesAsDirtyOperations.MarkAsUpdatedPath(
             string relativePath, Node node)
         {
-            lock (mNotifyData)
+            lock (mLock)
             {
                 mNotifyData.Add(new NotifyData(
                     relativePath, NotifyType.Changed));
@@ -49,7 +49,7 @@ namespace PlasticFs.Writable.WinFsp
         {
             // Both rename entries are added under one lock so a concurrent Flush never sends the
             // old path without its new path.
-            lock (mNotifyData)
+            lock (mLock)
             {
                 mNotifyData.Add(new NotifyData(
                     relativeOldPath, NotifyType.RenamedOldPath));
@@ -66,7 +66,7 @@ namespace PlasticFs.Writable.WinFsp
             // The list is swapped out under the lock rather than copied, so new marks go to a
             // fresh list while this batch is sent outside the lock; returning early on empty
             // avoids an empty notify round.
-            lock (mNotifyData)
+            lock (mLock)
             {
                 if (mNotifyData.Count == 0)
                     return;
@@ -88,6 +88,9 @@ namespace PlasticFs.Writable.WinFsp
         }
 
         readonly NotifyEventsWinFsp mNotifyEventsWinFsp;
+        // The lock is its own object: mNotifyData is swapped by Flush, so a lock on the list
+        // would let two threads add to the new list at once.
+        readonly object mLock = new object();
         volatile List<NotifyData> mNotifyData = new List<NotifyData>();
     }
 }
