@@ -30,8 +30,8 @@ namespace PlasticFs.Writable
             IMarkFilesAsDirtyOperations markFilesAsDirtyOperations)
         {
             // mounts keeps first-seen order, so a parent mount is handled before its xlinks only
-            // if the differences list names it first; the lookup in mountPointToItsMountNode
-            // throws otherwise.
+            // if the differences list names it first; otherwise, or when the parent mount has no
+            // differences, the xlink node is found in oldTree by the mount's path.
             List<MountPointWithPath> mounts = new List<MountPointWithPath>();
             Dictionary<MountPointId, List<Difference>> diffsIndexedByMount =
                  new Dictionary<MountPointId, List<Difference>>();
@@ -45,10 +45,12 @@ namespace PlasticFs.Writable
             foreach (MountPointWithPath mount in mounts)
             {
                 // The root mount indexes the whole old tree; an xlinked mount indexes the subtree
-                // under the xlink node found while indexing its parent mount.
+                // under the xlink node found while indexing its parent mount, or at its path.
                 MountNodesIndexedByItemId.Index mountIndex =
                     MountNodesIndexedByItemId.Build(
-                        mount.IsRoot ? oldTree : mountPointToItsMountNode[mount.Id]);
+                        mount.IsRoot ? oldTree :
+                            mountPointToItsMountNode.TryGetValue(mount.Id, out Node mountNode) ?
+                                mountNode : FindNode(oldTree, mount.MountPath));
 
                 // Registers each xlink found in this mount so that a later mount with that xlink
                 // id can locate its own subtree.
