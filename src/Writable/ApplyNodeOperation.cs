@@ -1081,7 +1081,7 @@ namespace PlasticFs.Writable
 
                 changesTreeOperations.Delete(cmPath);
 
-                if (controlled.Xlink != null)
+                if (controlled.Xlink != null && xlinksPendingToDelete != null)
                     xlinksPendingToDelete.Unregister(node);
 
                 return;
