@@ -166,7 +166,7 @@ namespace PlasticFs.Writable.Tree
 
                 // Children of an ignored directory are visited only when the options need them.
                 if (bIsIgnored &&
-                    !DiskChangesSearcher.AreIgnoreChildrenNeeded(path, ignoredFilter, options))
+                    !DiskChangesSearcher.AreIgnoreChildrenNeeded(childPath, ignoredFilter, options))
                     continue;
 
                 FillChangesWithPrivates(
