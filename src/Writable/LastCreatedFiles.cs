@@ -74,9 +74,9 @@ namespace PlasticFs.Writable
                 return false;
             }
 
-            // A matched candidate is consumed, so it cannot pair with a second delete.
-            RemoveCreatedFileInfoFromCache(name, dst, mLastCreatedFilesByName);
-            return true;
+            // A matched candidate is consumed, so it cannot pair with a second delete: a delete
+            // that finds it already consumed gets no destination.
+            return RemoveCreatedFileInfoFromCache(name, dst, mLastCreatedFilesByName);
         }
 
         internal struct CreateFileInfo : IEquatable<CreateFileInfo>
@@ -360,12 +360,12 @@ namespace PlasticFs.Writable
             return fileCache.GetFilePath(controlled.RepSpec.Server, controlled.RevInfo);
         }
 
-        static void RemoveCreatedFileInfoFromCache(
+        static bool RemoveCreatedFileInfoFromCache(
             string name,
             CreateFileInfo create,
             ConcurrentDictionary<string, CreateFileInfo> cache)
         {
-            ((ICollection<KeyValuePair<string, CreateFileInfo>>)cache).Remove
+            return ((ICollection<KeyValuePair<string, CreateFileInfo>>)cache).Remove
                 (new KeyValuePair<string, CreateFileInfo>(name, create));
         }
 

@@ -126,8 +126,9 @@ namespace PlasticFs.Writable
             }
 
             // The source already has a candidate, so it is repointed to the new destination. The
-            // old destination key stays in mSourceByDestination until the candidate is removed.
+            // old destination key is dropped from mSourceByDestination first.
             prevCandidate.UpdateLastAccess();
+            RemoveCandaditeByDestination(prevCandidate, mSourceByDestination);
             prevCandidate.Destination = dstPath;
             mSourceByDestination[dstPath] = prevCandidate;
         }
@@ -150,10 +151,10 @@ namespace PlasticFs.Writable
             ConcurrentDictionary<string, Candidate> destinationBySource)
         {
             // Checks every 100 seconds and removes the candidate only if it went untouched for
-            // more than one second. Any access in between keeps it alive for another full period.
+            // the whole period. Any access in between keeps it alive for another full period.
             Task.Delay(mCandidateMillisecondsTimeout).ContinueWith((t) =>
             {
-                if (candidate.GetElapsedTimeSinceLastAccess().TotalSeconds > 1d)
+                if (candidate.GetElapsedTimeSinceLastAccess().TotalMilliseconds >= mCandidateMillisecondsTimeout)
                 {
                     RemoveCandidate(candidate, sourceByDestination, destinationBySource);
                     return;

@@ -37,8 +37,9 @@ namespace PlasticFs.Writable
                 return false;
 
             // Each lookup refreshes the timestamp, keeping the entry alive while the deletion is
-            // still in progress.
-            mLastDeleteUtcTimeByXlinkNodeId[xlinkNodeId] = DateTime.UtcNow;
+            // still in progress. Only an entry still present is refreshed, so one removed
+            // meanwhile is not added back without its expiry timer.
+            mLastDeleteUtcTimeByXlinkNodeId.TryUpdate(xlinkNodeId, DateTime.UtcNow, lastTime);
             return true;
         }
 
