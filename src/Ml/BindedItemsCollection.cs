@@ -52,7 +52,7 @@ namespace PlasticFs.Ml
         BindedItemsCollection() 
         { 
             mItemLocationCache = new ItemLocationCache();
-            mBindings = new HashSet<BindedItems>();
+            mBindings = new HashSet<BindedItems>(new BindedItemsEqualityComparer());
         }
 
         BindedItemsCollection(List<ItemLocation> itemLocations, HashSet<BindedItems> bindings)

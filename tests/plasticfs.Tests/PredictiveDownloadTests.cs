@@ -76,6 +76,37 @@ namespace PlasticFs.Tests
         }
 
         [Fact]
+        public void FilesReadTogetherTwiceMakeEachBindingOnce()
+        {
+            using (MountedWorkspace wk = GameOnServer())
+            {
+                GenerateMlBindings generateBindings = new GenerateMlBindings(
+                    Path.Combine(wk.Root, "bindings"), TimeSpan.FromSeconds(2), TimeSpan.FromHours(1));
+                generateBindings.Start();
+                wk.Mount("br:/main@game@local", generateBindings);
+
+                wk.ReadAll("/a.txt");
+                wk.ReadAll("/b.txt");
+                wk.ReadAll("/a.txt");
+                wk.ReadAll("/b.txt");
+                wk.Unmount();
+
+                // a then b, and b then a: the second a then b is the same pair, stored once.
+                RepId repId = RepositorySpecResolverProvider.Get().GetRepInfo(
+                    RepositorySpec.BuildFromNameAndResolvedServer("game", "local")).Id;
+                BindedItemsCollection expected = BindedItemsCollection.BuildEmpty();
+                expected.Add(repId, "local", ItemId(wk, "a.txt"), repId, "local", ItemId(wk, "b.txt"));
+                expected.Add(repId, "local", ItemId(wk, "b.txt"), repId, "local", ItemId(wk, "a.txt"));
+                MemoryStream expectedFile = new MemoryStream();
+                int written;
+                BindedItemsSerialization.SerializeToStream(expectedFile, expected, 4194304, 0, out written);
+
+                string uploaded = Assert.Single(Directory.GetFiles(wk.ServerPath("game/bindings")));
+                Assert.Equal(expectedFile.ToArray(), File.ReadAllBytes(uploaded));
+            }
+        }
+
+        [Fact]
         public void ReadingAnUncachedFileDownloadsItsPredictedCompanionIntoTheSharedCache()
         {
             using (MountedWorkspace wk = GameOnServer())
