@@ -149,8 +149,14 @@ namespace PlasticFs.Ml
                     return index;
                 }
 
-                // The index is the count before insertion; past 256 locations the byte cast wraps
-                // and reuses index 0.
+                // The index is the count before insertion. The bindings and index files count
+                // locations in one byte, so a 256th location is refused rather than wrapped to 0.
+                if (mCache.Count == byte.MaxValue)
+                {
+                    throw new InvalidOperationException(string.Format(
+                        "Cannot add more than {0} item locations.", byte.MaxValue));
+                }
+
                 index = (byte)mCache.Count;
                 mCache.Add(obj, index);
                 return index;

@@ -145,6 +145,36 @@ namespace PlasticFs.Tests
             }
         }
 
+        [Fact]
+        public void AModelIsTrainedFromBindingsOfMoreRepositoriesThanALocationIndexHolds()
+        {
+            using (MountedWorkspace wk = GameOnServer())
+            {
+                RepositorySpec repSpec = RepositorySpec.BuildFromNameAndResolvedServer("game", "local");
+                RepId repId = RepositorySpecResolverProvider.Get().GetRepInfo(repSpec).Id;
+                // Two files, each of a with b and of pairs in 150 other repositories of its own.
+                for (uint file = 1; file <= 2; file++)
+                {
+                    BindedItemsCollection bindings = BindedItemsCollection.BuildEmpty();
+                    bindings.Add(repId, "local", ItemId(wk, "a.txt"), repId, "local", ItemId(wk, "b.txt"));
+                    for (uint i = 0; i < 150; i++)
+                    {
+                        RepId other = new RepId(file * 1000 + i, 0);
+                        bindings.Add(other, "local", 1, other, "local", 2);
+                    }
+                    PutBindingsOnServer(wk.Root, repId, bindings);
+                }
+
+                using (TrainPredictionEngines engines = new TrainPredictionEngines(
+                    Path.Combine(wk.Root, "models"), TimeSpan.FromMilliseconds(100), TimeSpan.FromHours(1),
+                    TimeSpan.FromDays(1)))
+                {
+                    engines.AddRepository(repSpec, repId);
+                    WaitForEngine(engines, repSpec, repId);
+                }
+            }
+        }
+
         /// <summary>
         /// Uploads bindings of each item with its companion both ways: pairs of (item, companion).
         /// </summary>
@@ -156,6 +186,11 @@ namespace PlasticFs.Tests
                 bindings.Add(repId, "local", pairs[i], repId, "local", pairs[i + 1]);
                 bindings.Add(repId, "local", pairs[i + 1], repId, "local", pairs[i]);
             }
+            PutBindingsOnServer(root, repId, bindings);
+        }
+
+        static void PutBindingsOnServer(string root, RepId repId, BindedItemsCollection bindings)
+        {
             string bindingsFile = Path.Combine(root, "access.bindings");
             using (FileStream stream = File.Create(bindingsFile))
             {
