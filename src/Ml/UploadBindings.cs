@@ -54,6 +54,14 @@ namespace PlasticFs.Ml
             {
                 using (System.IO.FileStream stream = System.IO.File.OpenRead(filePath))
                 {
+                    // The whole file goes up as one last segment, so one that does not fit the
+                    // buffer is not uploaded rather than cut short.
+                    if (stream.Length > bufferSize)
+                    {
+                        throw new System.IO.IOException(string.Format(
+                            "The file is larger than {0} bytes.", bufferSize));
+                    }
+
                     return stream.Read(buffer, 0, bufferSize);
                 }
             }

@@ -175,6 +175,34 @@ namespace PlasticFs.Tests
             }
         }
 
+        [Fact]
+        public void ABindingsFileLargerThanTheUploadBufferIsNotStoredCutShort()
+        {
+            using (MountedWorkspace wk = GameOnServer())
+            {
+                RepId repId = RepositorySpecResolverProvider.Get().GetRepInfo(
+                    RepositorySpec.BuildFromNameAndResolvedServer("game", "local")).Id;
+                BindedItemsCollection bindings = BindedItemsCollection.BuildEmpty();
+                for (uint i = 0; i < 450000; i++)
+                    bindings.Add(repId, "local", i, repId, "local", i + 1);
+                string bindingsFile = Path.Combine(wk.Root, "large.bindings");
+                using (FileStream stream = File.Create(bindingsFile))
+                {
+                    int written;
+                    BindedItemsSerialization.SerializeToStream(stream, bindings, 8388608, 0, out written);
+                }
+
+                UploadBindings.FromFiles("local", repId, new List<string> { bindingsFile });
+
+                string dir = wk.ServerPath("game/bindings");
+                foreach (string stored in Directory.Exists(dir) ? Directory.GetFiles(dir) : new string[0])
+                {
+                    using (FileStream stream = File.OpenRead(stored))
+                        Assert.Equal(bindings.Count, BindedItemsSerialization.DeserializeFromStream(stream).Count);
+                }
+            }
+        }
+
         /// <summary>
         /// Uploads bindings of each item with its companion both ways: pairs of (item, companion).
         /// </summary>
