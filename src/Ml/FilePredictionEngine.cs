@@ -6,7 +6,7 @@ namespace PlasticFs.Ml
 {
     /// <summary>
     /// Wraps an ML.NET prediction engine that scores a pair of item keys; ML.NET prediction engines
-    /// are not thread-safe, so each thread needs its own instance.
+    /// are not thread-safe, so predictions and Dispose take turns on it.
     /// </summary>
     internal class FilePredictionEngine : IDisposable
     {
@@ -27,6 +27,7 @@ namespace PlasticFs.Ml
             public uint SecondKey { get; set; }
         }
         private readonly PredictionEngine<Features, Prediction> mEngine;
+        private bool mbDisposed;
 
         internal FilePredictionEngine(MLContext mlContext, ITransformer transformer)
         {
@@ -35,12 +36,22 @@ namespace PlasticFs.Ml
 
         internal float Predict(Features features)
         {
-            return mEngine.Predict(features).Score;
+            lock (mEngine)
+            {
+                if (mbDisposed)
+                    throw new ObjectDisposedException(nameof(FilePredictionEngine));
+
+                return mEngine.Predict(features).Score;
+            }
         }
 
         public void Dispose()
         {
-            mEngine.Dispose();
+            lock (mEngine)
+            {
+                mEngine.Dispose();
+                mbDisposed = true;
+            }
         }
     }
 }

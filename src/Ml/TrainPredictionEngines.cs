@@ -53,7 +53,8 @@ namespace PlasticFs.Ml
 
             /// <summary>
             /// The previous engine is disposed here. A caller that obtained it through
-            /// TryGetPredictionEngine may still be using it.
+            /// TryGetPredictionEngine may still hold it: disposing waits for a prediction under
+            /// way, and later predictions on it throw ObjectDisposedException.
             /// </summary>
             public void SetEngine(FileIndex fileIndex, FilePredictionEngine engine)
             {
@@ -123,11 +124,15 @@ namespace PlasticFs.Ml
             if (repCtx == null)
                 return false;
 
-            if (!repCtx.HasLoadedEngine)
-                return false;
+            // Read under the lock the engines are set under, so the index and engine are a pair.
+            lock (mSyncLock)
+            {
+                if (!repCtx.HasLoadedEngine)
+                    return false;
 
-            fileIndex = repCtx.FileIndex;
-            predictionEngine = repCtx.Engine;
+                fileIndex = repCtx.FileIndex;
+                predictionEngine = repCtx.Engine;
+            }
             return true;
         }
 
@@ -176,7 +181,7 @@ namespace PlasticFs.Ml
                     if (TryLoadModel(modelFilePath, indexFilePath, mMlContext, out fileIndex, out transformer))
                     {
                         engine = new FilePredictionEngine(mMlContext, transformer);
-                        repCtx.SetEngine(fileIndex, engine);
+                        SafeSetEngine(repCtx, fileIndex, engine);
                     }
                 }
 
@@ -187,7 +192,7 @@ namespace PlasticFs.Ml
                     if (TryTrainModel(repCtx.RepSpec, repCtx.RepId, modelDir, modelFilePath, indexFilePath, mMlContext, out fileIndex, out transformer))
                     {
                         engine = new FilePredictionEngine(mMlContext, transformer);
-                        repCtx.SetEngine(fileIndex, engine);
+                        SafeSetEngine(repCtx, fileIndex, engine);
                     }
                 }
             }
@@ -420,6 +425,14 @@ namespace PlasticFs.Ml
                 }
 
                 collection.Add(new RepositoryContext(repSpec, repId));
+            }
+        }
+
+        private void SafeSetEngine(RepositoryContext repCtx, FileIndex fileIndex, FilePredictionEngine engine)
+        {
+            lock (mSyncLock)
+            {
+                repCtx.SetEngine(fileIndex, engine);
             }
         }
 
