@@ -432,6 +432,13 @@ namespace PlasticFs.Ml
         {
             lock (mSyncLock)
             {
+                // A pass still running when Dispose ran disposes its engine instead of keeping it.
+                if (mbDisposed)
+                {
+                    engine.Dispose();
+                    return;
+                }
+
                 repCtx.SetEngine(fileIndex, engine);
             }
         }
@@ -450,10 +457,15 @@ namespace PlasticFs.Ml
         {
             mTimer.Dispose();
 
-            foreach (var repCtx in mRepositories)
+            lock (mSyncLock)
             {
-                if (repCtx.HasLoadedEngine)
-                    repCtx.Engine.Dispose();
+                mbDisposed = true;
+
+                foreach (var repCtx in mRepositories)
+                {
+                    if (repCtx.HasLoadedEngine)
+                        repCtx.Engine.Dispose();
+                }
             }
         }
 
@@ -512,5 +524,6 @@ namespace PlasticFs.Ml
         private readonly MLContext mMlContext = new MLContext();
 
         private readonly object mSyncLock = new object();
+        private bool mbDisposed;
     }
 }
