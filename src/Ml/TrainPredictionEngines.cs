@@ -138,63 +138,75 @@ namespace PlasticFs.Ml
 
         private void LoadEngines(object state)
         {
-            TimeSpan updateSpan = (TimeSpan)state;
-            DateTime nowUtc = DateTime.UtcNow;
+            // Training can outlast the period: a callback that finds a pass still running skips
+            // its turn, so two passes never share the bindings folder and the .tmp files.
+            if (!Monitor.TryEnter(mLoadEnginesLock))
+                return;
 
-            // Iterating a copy lets AddRepository run during a slow training pass without
-            // invalidating the loop.
-            foreach (RepositoryContext repCtx in SafeCopyCollection(mRepositories))
+            try
             {
-                string modelDir = Codice.CM.PlasticCacheServer.CacheRepositoryPath.Get(repCtx.RepSpec.Server, repCtx.RepId, mModelsBasePath);
+                TimeSpan updateSpan = (TimeSpan)state;
+                DateTime nowUtc = DateTime.UtcNow;
 
-                string modelFilePath = Path.Combine(modelDir, MODEL_FILENAME);
-                string indexFilePath = Path.Combine(modelDir, INDEX_FILENAME);
-
-                bool isUpToDate = IsModelUpToDate(modelFilePath, nowUtc, updateSpan);
-
-                mLog.DebugFormat(
-                    "Model for repository [{0} ({1})]: Is updated? {2} - Has loaded engine? {3}",
-                    repCtx.RepSpec.ToString(),
-                    repCtx.RepId.ToString(),
-                    isUpToDate,
-                    repCtx.HasLoadedEngine);
-
-                // Freshness comes from the model file's write time. A model loaded long ago stays
-                // fresh as long as the file on disk is recent.
-                if (isUpToDate && repCtx.HasLoadedEngine)
+                // Iterating a copy lets AddRepository run during a slow training pass without
+                // invalidating the loop.
+                foreach (RepositoryContext repCtx in SafeCopyCollection(mRepositories))
                 {
-                    mLog.InfoFormat(
-                        "Model for repository [{0} ({1})] is loaded and fresh. No need to load or train model.",
+                    string modelDir = Codice.CM.PlasticCacheServer.CacheRepositoryPath.Get(repCtx.RepSpec.Server, repCtx.RepId, mModelsBasePath);
+
+                    string modelFilePath = Path.Combine(modelDir, MODEL_FILENAME);
+                    string indexFilePath = Path.Combine(modelDir, INDEX_FILENAME);
+
+                    bool isUpToDate = IsModelUpToDate(modelFilePath, nowUtc, updateSpan);
+
+                    mLog.DebugFormat(
+                        "Model for repository [{0} ({1})]: Is updated? {2} - Has loaded engine? {3}",
                         repCtx.RepSpec.ToString(),
-                        repCtx.RepId.ToString());
-                    continue;
-                }
+                        repCtx.RepId.ToString(),
+                        isUpToDate,
+                        repCtx.HasLoadedEngine);
 
-                FileIndex fileIndex;
-                ITransformer transformer;
-                FilePredictionEngine engine;
-
-                // On the first pass a model saved earlier is loaded from disk, so predictions work
-                // before any retraining.
-                if (!repCtx.HasLoadedEngine)
-                {
-                    if (TryLoadModel(modelFilePath, indexFilePath, mMlContext, out fileIndex, out transformer))
+                    // Freshness comes from the model file's write time. A model loaded long ago
+                    // stays fresh as long as the file on disk is recent.
+                    if (isUpToDate && repCtx.HasLoadedEngine)
                     {
-                        engine = new FilePredictionEngine(mMlContext, transformer);
-                        SafeSetEngine(repCtx, fileIndex, engine);
+                        mLog.InfoFormat(
+                            "Model for repository [{0} ({1})] is loaded and fresh. No need to load or train model.",
+                            repCtx.RepSpec.ToString(),
+                            repCtx.RepId.ToString());
+                        continue;
+                    }
+
+                    FileIndex fileIndex;
+                    ITransformer transformer;
+                    FilePredictionEngine engine;
+
+                    // On the first pass a model saved earlier is loaded from disk, so predictions
+                    // work before any retraining.
+                    if (!repCtx.HasLoadedEngine)
+                    {
+                        if (TryLoadModel(modelFilePath, indexFilePath, mMlContext, out fileIndex, out transformer))
+                        {
+                            engine = new FilePredictionEngine(mMlContext, transformer);
+                            SafeSetEngine(repCtx, fileIndex, engine);
+                        }
+                    }
+
+                    // Training still runs after a successful load when the file is stale. The
+                    // loaded model serves until the new one replaces it.
+                    if (!repCtx.HasLoadedEngine || !isUpToDate)
+                    {
+                        if (TryTrainModel(repCtx.RepSpec, repCtx.RepId, modelDir, modelFilePath, indexFilePath, mMlContext, out fileIndex, out transformer))
+                        {
+                            engine = new FilePredictionEngine(mMlContext, transformer);
+                            SafeSetEngine(repCtx, fileIndex, engine);
+                        }
                     }
                 }
-
-                // Training still runs after a successful load when the file is stale. The loaded
-                // model serves until the new one replaces it.
-                if (!repCtx.HasLoadedEngine || !isUpToDate)
-                {
-                    if (TryTrainModel(repCtx.RepSpec, repCtx.RepId, modelDir, modelFilePath, indexFilePath, mMlContext, out fileIndex, out transformer))
-                    {
-                        engine = new FilePredictionEngine(mMlContext, transformer);
-                        SafeSetEngine(repCtx, fileIndex, engine);
-                    }
-                }
+            }
+            finally
+            {
+                Monitor.Exit(mLoadEnginesLock);
             }
         }
 
@@ -524,6 +536,7 @@ namespace PlasticFs.Ml
         private readonly MLContext mMlContext = new MLContext();
 
         private readonly object mSyncLock = new object();
+        private readonly object mLoadEnginesLock = new object();
         private bool mbDisposed;
     }
 }
