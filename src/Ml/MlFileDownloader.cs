@@ -374,9 +374,16 @@ namespace PlasticFs.Ml
                 catch (Exception e)
                 {
                     // Any failure in the batch is logged and the loop continues. The snapshot
-                    // stays in the set and is retried on the next wake-up.
+                    // stays in the set and is retried on the next wake-up, waited for here since
+                    // the wait above is skipped while requests are queued.
                     mLog.ErrorFormat("There was an error attending download requests: {0}", e.Message);
                     mLog.DebugFormat("StackTrace:{0}{1}", Environment.NewLine, e.StackTrace);
+
+                    lock (mSyncLock)
+                    {
+                        if (!mbIsFinished)
+                            Monitor.Wait(mSyncLock);
+                    }
                 }
             }
         }
