@@ -180,8 +180,10 @@ namespace PlasticFs.Ml
             // background work and never delays or fails this call.
             mPlasticApi.GetFile(repSpec, revInfo, outputFile);
 
-            // With no live worker, nothing would consume the queue, so nothing is enqueued.
-            if (mThread == null || !mThread.IsAlive)
+            // With no live worker, nothing would consume the queue, so nothing is enqueued. Read
+            // once, as Stop may clear it on another thread.
+            Thread thread = mThread;
+            if (thread == null || !thread.IsAlive)
                 return;
 
             if (mTrainEngines == null)
