@@ -317,8 +317,9 @@ namespace PlasticFs.Ml
                     lock (mSyncLock)
                     {
                         // An if rather than a while. A spurious or shutdown wake-up falls through
-                        // to the checks below, which handle an empty queue.
-                        if (mRequests.Count == 0)
+                        // to the checks below, which handle an empty queue. A Stop that pulsed
+                        // during the last batch has set the flag, so the wait is not entered.
+                        if (mRequests.Count == 0 && !mbIsFinished)
                             Monitor.Wait(mSyncLock);
 
                         if (IsFinished())
