@@ -128,8 +128,10 @@ namespace PlasticFs.Ml
         {
             lock (mSyncLock)
             {
-                // Waits for the sleep period unless Stop pulses first.
-                System.Threading.Monitor.Wait(mSyncLock, mSleepBetweenWorkloads);
+                // Waits for the sleep period unless Stop pulses first, or has already set the
+                // flag.
+                if (!mbIsFinished)
+                    System.Threading.Monitor.Wait(mSyncLock, mSleepBetweenWorkloads);
             }
         }
 
