@@ -95,6 +95,9 @@ namespace PlasticFs.Tests
                 wk.WriteOnServer("game/2/a.txt", "one\nTWO\n");
                 wk.WriteOnServer("game/branches", "/main 1 2\n");
                 wk.WriteOnServer("game/owners", "1 alice\n2 bob\n");
+                string big = string.Concat(Enumerable.Range(0, 100000).Select(i => i + "\n"));
+                wk.WriteOnServer("game/1/big.txt", big);
+                wk.WriteOnServer("game/2/big.txt", big);
                 wk.Mount("br:/main@game@local");
 
                 string[] lines = wk.ReadAll("/a.txt@annotate").Split('\n');
@@ -103,6 +106,11 @@ namespace PlasticFs.Tests
                 Assert.EndsWith("one", lines[0]);
                 Assert.StartsWith("bob", lines[1]);
                 Assert.EndsWith("TWO", lines[1]);
+
+                // A long file's rows are all written, each with its own line.
+                lines = wk.ReadAll("/big.txt@annotate").Split('\n');
+                Assert.Equal(100001, lines.Length);
+                Assert.EndsWith("99999", lines[99999]);
             }
         }
 

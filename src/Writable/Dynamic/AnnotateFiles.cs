@@ -221,7 +221,7 @@ namespace PlasticFs.Writable.Dynamic
                 Enumerable.Repeat(0, selectors.Length),
                 (IEnumerable<int> accum, T i) =>
                     selectors.Zip(accum, (func, accum) =>
-                        Math.Max(func(i).Length, accum)));
+                        Math.Max(func(i).Length, accum)).ToArray());
         }
 
         static long WriteContent(Stream stream, List<AnnotatedLine> annotations)
