@@ -83,6 +83,10 @@ namespace PlasticFs.Tests
                 Assert.Equal(0, wk.Fs.GetSecurityByName(MountedWorkspace.P("/a.txt#cs_1"), out attributes, ref descriptor));
                 Assert.Equal(NtStatus.STATUS_OBJECT_NAME_NOT_FOUND,
                     wk.Fs.GetSecurityByName(MountedWorkspace.P("/a.txt#backup"), out attributes, ref descriptor));
+
+                // A changeset spec that is no number opens nothing.
+                FileContext context;
+                Assert.Equal(NtStatus.STATUS_OBJECT_NAME_NOT_FOUND, wk.TryOpen("/a.txt#cs_last", MountedWorkspace.READ, out context));
             }
         }
 

@@ -101,8 +101,9 @@ namespace PlasticFs.Writable.Dynamic
 
             RevSpec newRevSpec = new RevSpec();
             newRevSpec.itemId = controlled.RevInfo.ItemId;
-            // long.Parse throws when the resolved spec has no number that can be parsed.
-            newRevSpec.changesetNumber = long.Parse(pathUserRevSpec.csNumber);
+            // A changeset that is no number resolves to no revision.
+            if (!long.TryParse(pathUserRevSpec.csNumber, out newRevSpec.changesetNumber))
+                return null;
             newRevSpec.brName = pathUserRevSpec.brName;
             newRevSpec.lbName = pathUserRevSpec.lbName;
             newRevSpec.repSpec = controlled.RepSpec;
