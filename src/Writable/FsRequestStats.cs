@@ -116,8 +116,8 @@ namespace PlasticFs.Writable
 
         static int SecondsBetween(DateTime one, DateTime two)
         {
-            // Rounded, so 1.6 seconds between calls counts as 2 columns.
-            return (int)Math.Round((two - one).TotalSeconds);
+            // Whole-second boundaries crossed, so 10.9s to 11.1s counts as 1 column.
+            return (int)(two.Ticks / TimeSpan.TicksPerSecond - one.Ticks / TimeSpan.TicksPerSecond);
         }
 
         readonly int mIntervalToMonitorInSecs;
