@@ -98,6 +98,7 @@ namespace PlasticFs.Writable.Virtual
             // The request is parsed under mSyncLock. The stream is rewound first because the
             // writer leaves it positioned at the end.
             List<string> filesToDownload = null;
+            int request = 0;
 
             bool bGotLock = false;
 
@@ -118,7 +119,7 @@ namespace PlasticFs.Writable.Virtual
 
                 fileStream.Position = 0;
                 filesToDownload = DeserializeDownloadFilesRequest.Deserialize(fileStream);
-                fileStream.Close();
+                request = mRequest;
             }
             catch
             {
@@ -127,6 +128,8 @@ namespace PlasticFs.Writable.Virtual
             }
             finally
             {
+                fileStream.Close();
+
                 if (bGotLock)
                     Monitor.Exit(mSyncLock);
             }
@@ -165,8 +168,8 @@ namespace PlasticFs.Writable.Virtual
             }
             
             // Queued so that closing the file returns immediately; DownloadAll clears the pending
-            // state when it finishes.
-            ThreadPool.QueueUserWorkItem(DownloadAll, nodesToDownload);
+            // state when it finishes, unless a newer request was written meanwhile.
+            ThreadPool.QueueUserWorkItem(state => DownloadAll(nodesToDownload, request));
         }
 
         FileStream CreateFile()
@@ -186,6 +189,7 @@ namespace PlasticFs.Writable.Virtual
                 // A new write starts a new request, so the size goes back to pending (1 in
                 // TrySetup) until that request is processed.
                 mbDownloadComplete = false;
+                mRequest++;
 
                 string path = mLocalFiles.GetPathForFile(mNode.GetNodeId());
 
@@ -294,12 +298,10 @@ namespace PlasticFs.Writable.Virtual
             }
         }
 
-        void DownloadAll(object info)
+        void DownloadAll(List<Node> nodesToDownload, int request)
         {
             try
             {
-                List<Node> nodesToDownload = (List<Node>)info;
-
                 IUpdateFileDownloader fileDownloader = new UpdateFileDownloader(
                     mFileCache,
                     ClientConfig.Get().GetDownloadPoolSize(),
@@ -336,10 +338,19 @@ namespace PlasticFs.Writable.Virtual
 
                 fileDownloader.DownloadAll();
             }
+            catch (Exception e)
+            {
+                mLog.ErrorFormat("The requested files cannot be downloaded: {0}", e.Message);
+            }
             finally
             {
-                // Set even on failure so the request file never stays pending.
-                mbDownloadComplete = true;
+                // Set even on failure so the request file never stays pending; a newer request
+                // stays pending until its own download ends.
+                lock (mSyncLock)
+                {
+                    if (request == mRequest)
+                        mbDownloadComplete = true;
+                }
             }
         }
 
@@ -351,6 +362,7 @@ namespace PlasticFs.Writable.Virtual
         readonly WorkspaceContent mWkContent;
 
         volatile bool mbDownloadComplete = false;
+        int mRequest; // counts the requests written, under mSyncLock
 
         static readonly ILog mLog = LogManager.GetLogger("plasticfs");
     }
