@@ -229,9 +229,11 @@ namespace PlasticFs.Writable.SharedCache
             }
             catch (Exception e)
             {
-                // The partial temporary file is removed so a failed download leaves nothing
-                // behind, then the error is shown and rethrown to the caller.
+                // The partial temporary file and the revision's use are removed so a failed
+                // download leaves nothing behind, then the error is shown and rethrown to the caller.
                 TryDeleteFile(tmpFilePath);
+                mLru.Remove(new ProxyLeastRecentlyUsed.Entry(
+                    repSpec.Server, revInfo.RepId, revInfo.Id, 0, (ulong)revInfo.Size, now));
                 showNotification.ShowError(Localization.Get().GetString(
                     Localization.Name.CantOpenFileNotificationTitle), e.Message);
                 throw;
