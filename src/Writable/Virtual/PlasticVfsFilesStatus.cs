@@ -121,7 +121,7 @@ namespace PlasticFs.Writable.Virtual
             {
                 // The column widths match the data rows below. The size column is right-aligned in
                 // 19 characters, enough for any long value.
-                writer.WriteLine($"{"Type",-10}\t{"Content",-7}\t{"Size(bytes)",-19}\t{"Extension",-10}\t{"Path"}");
+                writer.WriteLine($"{"Type",-10}\t{"Content",-7}\t{"Size(bytes)",19}\t{"Extension",-10}\t{"Path"}");
 
                 foreach (var fileStatus in fileStatuses)
                 {
