@@ -42,15 +42,20 @@ namespace PlasticFs.Tests
                 .Any(f => File.ReadAllText(f) == content);
         }
 
+        static void MountRecordingBindings(MountedWorkspace wk)
+        {
+            GenerateMlBindings generateBindings = new GenerateMlBindings(
+                Path.Combine(wk.Root, "bindings"), TimeSpan.FromSeconds(2), TimeSpan.FromHours(1));
+            generateBindings.Start();
+            wk.Mount("br:/main@game@local", generateBindings);
+        }
+
         [Fact]
         public void FilesReadWithinTheThresholdMakeABindingUploadedToTheServer()
         {
             using (MountedWorkspace wk = GameOnServer())
             {
-                GenerateMlBindings generateBindings = new GenerateMlBindings(
-                    Path.Combine(wk.Root, "bindings"), TimeSpan.FromSeconds(2), TimeSpan.FromHours(1));
-                generateBindings.Start();
-                wk.Mount("br:/main@game@local", generateBindings);
+                MountRecordingBindings(wk);
 
                 wk.ReadAll("/a.txt");
                 wk.ReadAll("/b.txt");
@@ -80,10 +85,7 @@ namespace PlasticFs.Tests
         {
             using (MountedWorkspace wk = GameOnServer())
             {
-                GenerateMlBindings generateBindings = new GenerateMlBindings(
-                    Path.Combine(wk.Root, "bindings"), TimeSpan.FromSeconds(2), TimeSpan.FromHours(1));
-                generateBindings.Start();
-                wk.Mount("br:/main@game@local", generateBindings);
+                MountRecordingBindings(wk);
 
                 wk.ReadAll("/a.txt");
                 wk.ReadAll("/b.txt");
